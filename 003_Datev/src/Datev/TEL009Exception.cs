@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace Datev
+{
+    public class TEL009Exception : COMException
+    {
+        public TEL009Exception(string message)
+            :base(message)
+        {
+            
+        }
+    }
+}

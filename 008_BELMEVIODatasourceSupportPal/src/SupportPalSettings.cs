@@ -1,0 +1,6 @@
+namespace BELMEVIODatasourceSupportPal {
+  public class SupportPalSettings {
+    public string ApiToken { get; set; }
+    public string InstanceDomain { get; set; }
+  }
+}

@@ -1,0 +1,10 @@
+using System.Web;
+
+namespace BELMEVIODatasourceOdooNew
+{
+    public class GetOdooLoginResponse
+    {
+        public object result { get; set; }
+        public OdooError error { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BELMEVIODatasourceOdooNew
+{
+    public class OdooError
+    {
+        public OdooErrorData data { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BELMEVIODatasourceOdooNew
+{
+    public class OdooErrorData
+    {
+        public string message { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using System.Web;
+
+namespace BELMEVIODatasourceOdooNew
+{
+    public class OdooLoginPayload
+    {
+        public string jsonrpc { get; set; } = "2.0";
+        public string method { get; set; } = "call";
+        [JsonProperty("params")]
+        public OdooLoginPayloadParams odooParams { get; set; }
+    }
+}
