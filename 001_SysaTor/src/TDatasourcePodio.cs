@@ -10,14 +10,14 @@
  */
 using System;
 using System.Linq;
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using System.Net;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using static BravaLor.Datasource2.TDatasourceBase;
+using static CloudCTI.Datasource2.TDatasourceBase;
 using static SysaTor.TDatasourcePodio;
 
 namespace SysaTor

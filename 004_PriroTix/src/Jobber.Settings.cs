@@ -6,7 +6,7 @@
  * a reply keep the defaults set here.
  */
 using System.Collections.Generic;
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using Newtonsoft.Json;
 
 namespace PriroTix

@@ -8,7 +8,7 @@
  */
 using System;
 using System.Linq;
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using Newtonsoft.Json;
 using System.Net;
 using System.Collections.Generic;

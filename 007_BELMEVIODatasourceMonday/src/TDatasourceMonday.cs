@@ -4,7 +4,7 @@ using System.Text;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Collections.Generic;
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 
 namespace BELMEVIODatasourceMonday
 {

@@ -6,7 +6,7 @@
  * time. Paging state lives in mContactsPage, mContactsFound and mContactsDone, so each call
  * carries on where the last one stopped.
  */
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

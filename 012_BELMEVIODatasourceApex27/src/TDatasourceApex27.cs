@@ -1,4 +1,4 @@
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,7 @@ namespace BELMEVIODatasourcePipeDrive
 {
     using System;
     using System.Collections.Generic;
-    using BravaLor.Datasource2;
+    using CloudCTI.Datasource2;
     using System.IO;
     using System.Net;
     using Newtonsoft.Json;

@@ -18,7 +18,7 @@ namespace BELMEVIODatasourceAdminPulse
 
     using Newtonsoft.Json;
 
-    using BravaLor.Datasource2;
+    using CloudCTI.Datasource2;
 
 
     /// <summary>

@@ -7,7 +7,7 @@
  * page's communications, then emits one row per distinct phone number until the request is full or
  * no contacts remain.
  */
-using BravaLor.Datasource2;
+using CloudCTI.Datasource2;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

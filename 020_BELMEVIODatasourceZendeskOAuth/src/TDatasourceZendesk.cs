@@ -82,7 +82,7 @@ namespace BELMEVIODatasourceZendeskOAuth
         public string organization_id { get; set; }
     }
 
-    public class TDatasourceZendesk : BravaLor.Datasource2.TDatasourceBaseOAuth
+    public class TDatasourceZendesk : CloudCTI.Datasource2.TDatasourceBaseOAuth
     {
         /// <summary>
         /// Starts at the current time and only moves forward after a successful token response in
@@ -124,7 +124,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                 while (aList.Count < aRequestSize && !mUsersDone)
                 {
                     AddDatasourceRowsUsers(aList);
-                    FireProgressInfoEvent(BravaLor.Datasource2.TDatasourceStatusEnum.Processing, mUsersFound, aTotal);
+                    FireProgressInfoEvent(CloudCTI.Datasource2.TDatasourceStatusEnum.Processing, mUsersFound, aTotal);
                 }
             }
             catch (DatasourceHttpException ex)
@@ -230,14 +230,14 @@ namespace BELMEVIODatasourceZendeskOAuth
         {
             // The order of these fields defines the column positions of each row built in
             // AddDatasourceRowsUsers.
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "ID", FieldLabel = "ID", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "Phone", FieldLabel = "Phone", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.PhoneNumber, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.DisplayName, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "Organization", FieldLabel = "Organization", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.Company, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "Email", FieldLabel = "Email", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.DisplayEmail, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.PopUpUrl, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "PhoneLabel", FieldLabel = "PhoneLabel", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
-            AddDatasourceField(new BravaLor.Datasource2.TDatasourceField { Identifier = "Type", FieldLabel = "Type", FieldType = BravaLor.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "ID", FieldLabel = "ID", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "Phone", FieldLabel = "Phone", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.PhoneNumber, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.DisplayName, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "Organization", FieldLabel = "Organization", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.Company, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "Email", FieldLabel = "Email", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.DisplayEmail, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.PopUpUrl, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "PhoneLabel", FieldLabel = "PhoneLabel", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
+            AddDatasourceField(new CloudCTI.Datasource2.TDatasourceField { Identifier = "Type", FieldLabel = "Type", FieldType = CloudCTI.Datasource2.TDatasourceFieldTypeEnum.String, Disabled = false });
         }
 
         protected override string GetTokens(string aRefreshToken)
@@ -260,7 +260,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                     HttpPost(url, requestData, "application/x-www-form-urlencoded", Encoding.UTF8, (HttpClientHandler)null, "application/json", null, 30, ref response);
                     if (string.IsNullOrWhiteSpace(response))
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Warning, "Received a null response while retrieving tokens from Zendesk.");
+                        FireLogEvent(CloudCTI.Datasource2.TDatasourceLogLevelEnum.Warning, "Received a null response while retrieving tokens from Zendesk.");
                         return string.Empty;
                     }
 
@@ -285,7 +285,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                     // the previously cleared tokens.
                     if (string.IsNullOrWhiteSpace(parsedResponse?.access_token) || string.IsNullOrWhiteSpace(parsedResponse?.refresh_token))
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Warning, $"Zendesk token refresh failed. Response: {response}");
+                        FireLogEvent(CloudCTI.Datasource2.TDatasourceLogLevelEnum.Warning, $"Zendesk token refresh failed. Response: {response}");
                         return string.Empty;
                     }
 
@@ -299,7 +299,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                 {
                     // HTTP failures are logged as warnings, and the method then returns the access
                     // token cleared at the start.
-                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Warning, $"Zendesk refreshing token failed. Error={ex.ResponseError}");
+                    FireLogEvent(CloudCTI.Datasource2.TDatasourceLogLevelEnum.Warning, $"Zendesk refreshing token failed. Error={ex.ResponseError}");
                 }
             }
 
@@ -344,7 +344,7 @@ namespace BELMEVIODatasourceZendeskOAuth
             return new List<string>() { "Type", "ID" };
         }
 
-        protected override bool ValidateGetDataRequest(BravaLor.Datasource2.TDatasourceDataRequest aRequest)
+        protected override bool ValidateGetDataRequest(CloudCTI.Datasource2.TDatasourceDataRequest aRequest)
         {
             // Organizations are loaded only when an integration id is set; the request is accepted
             // in every case.
