@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Globalization;
 using System.Resources;
 using System.Xml.Linq;
 
@@ -175,7 +176,7 @@ namespace Datev
 			}
 			set
 			{
-				if (!DateTime.TryParse(value, out m_Begin))
+				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out m_Begin))
 				{
 					throw new ArgumentOutOfRangeException();
 				}
@@ -352,7 +353,7 @@ namespace Datev
 
 			set
 			{
-				if (!DateTime.TryParse(value, out m_End))
+				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out m_End))
 				{
 					throw new ArgumentOutOfRangeException();
 				}

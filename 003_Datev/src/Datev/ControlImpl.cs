@@ -64,25 +64,25 @@ namespace Datev
 			IEnumerable<CallTableData> callTableList3 = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSFinished) select i;
 			IEnumerable<CallTableData> callTableList4 = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSOffered) select i;
 			CallTableData callTableData2;
-			if (callTableList.Count() == 1) // vorhanden?
+			if (callTableList.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
 				callTableData2 = callTableList.First();
 				callTableData.End = callTableData2.End;
 			}
-			else if (callTableList3.Count() == 1) // vorhanden?
+			else if (callTableList3.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
 				callTableData2 = callTableList3.First();
 				callTableData.End = callTableData2.End;
 			}
-			else if (callTableList2.Count() == 1) // vorhanden?
+			else if (callTableList2.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in "verbunden will aufgelegt werden"
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
 				callTableData2 = callTableList2.First();
 				callTableData.End = DateTime.Now;
 			}
-			else if (callTableList4.Count() == 1) // vorhanden?
+			else if (callTableList4.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in rufend will aufgelegt werden
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
 				callTableData2 = callTableList4.First();

@@ -32,7 +32,7 @@ namespace Datev
 			{
 				if (object.ReferenceEquals(resourceMan, null))
 				{
-                    ResourceManager resourceManager = new ResourceManager("CTISimulator.CtiSimResource", typeof(CtiSimResource).Assembly);
+                    ResourceManager resourceManager = new ResourceManager("Datev.CtiSimResource", typeof(CtiSimResource).Assembly);
 					resourceMan = resourceManager;
 				}
 				return resourceMan;
