@@ -1,6 +1,12 @@
 namespace DrateDor {
     using System.Collections.Generic;
 
+    public class HubspotAccessTokenResponse {
+        public string access_token { get; set; }
+        public string refresh_token { get; set; }
+        public int expires_in { get; set; }
+    }
+
     public class HubspotGetResponseDeals {
         public List<HubspotGetResponseDealsResultDeal> results { get; set; }
         public HubspotGetResponseDealsPaging paging { get; set; }
