@@ -263,6 +263,11 @@ namespace CloudCTI.Datasource2
             {
                 try
                 {
+                    // .NET sends a POST without a body with Content-Length 0; Mono sends none, which servers refuse (411).
+                    if (aRequest.Method == "POST" && aRequest.ContentLength < 0)
+                    {
+                        aRequest.ContentLength = 0;
+                    }
                     using (var vResponse = (HttpWebResponse)aRequest.GetResponse())
                     {
                         aStatus = WebExceptionStatus.Success;
