@@ -68,7 +68,14 @@ namespace WebApis
                 }
                 catch (Exception e)
                 {
-                    vRequest.Reply(500, new JObject { ["error"] = e.ToString() });
+                    try
+                    {
+                        vRequest.Reply(500, new JObject { ["error"] = e.ToString() });
+                    }
+                    catch (Exception)
+                    {
+                        // The request was answered already (by the listener itself); the server goes on.
+                    }
                 }
             }
         }
