@@ -10,6 +10,7 @@
  * null on the last page. It never answers 429 or 500.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -36,18 +37,26 @@ namespace WebApis
                 return true;
             }
 
-            var vItems = (Zendesks[vList] ?? new JArray()).ToList();
+            ReplyPage(aRequest, vList, (Zendesks[vList] ?? new JArray()).ToList());
+            return true;
+        }
+
+        /// <summary>
+        /// Replies one page of aItems under aList, cursor paged by page[size] (at most 100) and
+        /// page[after], with an absolute links.next that is null on the last page.
+        /// </summary>
+        internal static void ReplyPage(ApiRequest aRequest, string aList, List<JToken> aItems)
+        {
             int vSize = int.TryParse(aRequest.Query["page[size]"], out int vValue) ? Math.Min(vValue, 100) : 100;
             int vAfter = int.TryParse(aRequest.Query["page[after]"], out vValue) ? vValue : 0;
-            bool vMore = vAfter + vSize < vItems.Count;
+            bool vMore = vAfter + vSize < aItems.Count;
             string vCursor = vMore ? (vAfter + vSize).ToString() : null;
             aRequest.Reply(200, new JObject
             {
-                [vList] = Page(vItems, vAfter, vSize),
+                [aList] = Page(aItems, vAfter, vSize),
                 ["meta"] = new JObject { ["has_more"] = vMore, ["after_cursor"] = vCursor, ["before_cursor"] = vAfter > 0 ? vAfter.ToString() : null },
                 ["links"] = new JObject { ["next"] = vMore ? aRequest.Origin + aRequest.Path + "?page[size]=" + vSize + "&page[after]=" + vCursor : null, ["prev"] = null }
             });
-            return true;
         }
     }
 }

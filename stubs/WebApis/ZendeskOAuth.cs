@@ -4,9 +4,8 @@
  *   { "refresh_tokens": [..], "organizations": [ { "id": 9001, "name": ".." } ],
  *     "users": [ { "id": 1, "name": "..", "email": "..", "phone": "..", "organization_id": 9001 } ] }
  * POST /oauth/tokens (refresh grant, form body), GET /api/v2/users.json and
- * /api/v2/organizations.json with cursor paging: page[size] (at most 100) and page[after].
+ * /api/v2/organizations.json, paged as Zendesk.ReplyPage does for the Basic-auth API.
  */
-using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -50,16 +49,7 @@ namespace WebApis
                 aRequest.Reply(405, new JObject { ["error"] = "MethodNotAllowed" });
                 return true;
             }
-            var vItems = (Zendesk[vList] ?? new JArray()).ToList();
-            int vAfter = int.TryParse(aRequest.Query["page[after]"], out int vCursor) ? vCursor : 0;
-            int vSize = Math.Min(int.TryParse(aRequest.Query["page[size]"], out int vAsked) ? vAsked : 100, 100);
-            bool vMore = vAfter + vSize < vItems.Count;
-            aRequest.Reply(200, new JObject
-            {
-                [vList] = Page(vItems, vAfter, vSize),
-                ["meta"] = new JObject { ["has_more"] = vMore, ["after_cursor"] = vMore ? (vAfter + vSize).ToString() : null },
-                ["links"] = new JObject { ["next"] = vMore ? aRequest.Origin + aRequest.Path + "?page[after]=" + (vAfter + vSize) + "&page[size]=" + vSize : null }
-            });
+            WebApis.Zendesk.ReplyPage(aRequest, vList, (Zendesk[vList] ?? new JArray()).ToList());
             return true;
         }
     }
