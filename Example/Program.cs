@@ -4,9 +4,10 @@
  * It creates the plug-in by its class name (or its full name, where two plug-ins share a class
  * name), sets IntegrationGuid, initialises it with the settings, prints the fields, pulls the rows
  * in batches and prints them, then prints each info asked for. A run with a guid is a full import;
- * without one it is a preview, pulled in small batches. Each output line starts with its kind
- * (Caption, Field, Row, Info), and its parts are tab-separated. Log and progress events go to
- * stderr; an error prints its message and exits 1.
+ * without one it is a preview, pulled in small batches. An OAuth plug-in's refresh token, which it
+ * may have traded for a new one, comes last. Each output line starts with its kind (Caption, Field,
+ * Row, Info, RefreshToken), and its parts are tab-separated. Log and progress events go to stderr;
+ * an error prints its message and exits 1.
  */
 using System;
 using System.Collections.Generic;
@@ -23,9 +24,10 @@ namespace Example
         private const int cPreviewRequestSize = 10;
         private const int cImportRequestSize = 1000;
 
-        public static int Main(string[] aArgs)
+        public static void Main(string[] aArgs)
         {
-            return Run(aArgs, Console.Out, Console.Error);
+            // Exit ends the process even where a thread that a plug-in left behind would hold it.
+            Environment.Exit(Run(aArgs, Console.Out, Console.Error));
         }
 
         public static int Run(string[] aArgs, TextWriter aOut, TextWriter aErr)
@@ -84,6 +86,10 @@ namespace Example
                 foreach (string vInfo in vInfos)
                 {
                     aOut.WriteLine("Info\t" + vInfo + "\t" + JsonConvert.SerializeObject(vDatasource.GetInfo(vInfo)));
+                }
+                if (vDatasource is TDatasourceBaseOAuth vOAuth)
+                {
+                    aOut.WriteLine("RefreshToken\t" + vOAuth.RefreshToken);
                 }
                 return 0;
             }

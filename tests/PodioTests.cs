@@ -42,6 +42,7 @@ namespace Tests
                 var vSettings = vRun.Info("ActiveSettings");
                 Assert.StartsWith("podio-access-", (string)vSettings["AccessToken"]);
                 Assert.InRange((DateTime)vSettings["TokenExpiresAt"], DateTime.UtcNow.AddMinutes(55), DateTime.UtcNow.AddMinutes(61));
+                Assert.Equal(new[] { "RefreshToken", "podio-refresh-1" }, vRun.Lines.Last());
             }
         }
 

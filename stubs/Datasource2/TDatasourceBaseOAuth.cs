@@ -1,7 +1,8 @@
 /*
  * Stand-in for the host program's datasource SDK (the real one can't be had): the base of the
  * plug-ins that sign in with OAuth tokens. InitializeDatasource takes AccessToken and RefreshToken
- * from the settings and, when no access token is given, asks the plug-in's GetTokens for one.
+ * from the settings and, when no access token is given, asks the plug-in's GetTokens for one. The
+ * host reads the refresh token that the plug-in holds in the end (it may have traded it for a new one).
  */
 using Newtonsoft.Json;
 
@@ -17,6 +18,9 @@ namespace CloudCTI.Datasource2
 
         protected string mAccessToken = "";
         protected string mRefreshToken = "";
+
+        /// <summary>The plug-in's current refresh token, for the host to keep for the next run.</summary>
+        public string RefreshToken => mRefreshToken;
 
         /// <summary>Trades aRefreshToken for new tokens; returns the access token, empty on failure.</summary>
         protected abstract string GetTokens(string aRefreshToken);
