@@ -114,7 +114,21 @@ namespace Tests
             Assert.Contains("Adressatenname=Finanzamt; AdressatenId=FA-1; CallState=eCSConnected", vRun.Line("DATEV CallAdressatChanged: "));
             Assert.Contains("Adressatenname=Finanzamt; AdressatenId=FA-1; CallState=eCSConnected; Direction=eDirIncoming", vRun.Line("DATEV NewJournal: "));
             Assert.Equal(new[] { "NewCall", "CallStateChanged", "CallAdressatChanged", "NewJournal", "Drop" }, vRun.Table.Select(r => r[1]));
-            Assert.Equal(new[] { "0170 2", "Beendet", vRun.Table[0][10] }, new[] { vRun.Table[4][3], vRun.Table[4][9], vRun.Table[4][10] });
+            Assert.Equal(new[] { "0170 2", "FA-1", "Finanzamt", "Beendet", vRun.Table[0][10] }, new[] { vRun.Table[4][3], vRun.Table[4][4], vRun.Table[4][5], vRun.Table[4][9], vRun.Table[4][10] });
+        }
+
+        [Fact]
+        public void RecordWritesEveryStepWithTheCallDataUntilQuit()
+        {
+            string vScript = Path.Combine(mData, "script.txt");
+            var vRun = new DatevRun(true, mData, "record " + vScript, "newcall 0911 1", "callstatechanged {call} Verbunden", "quit", "newjournal {call}");
+
+            Assert.Contains("Recording to " + vScript, vRun.Lines);
+            string vCall = vRun.Line("NewCall ").Substring(8);
+            string[] vSteps = File.ReadAllLines(vScript);
+            Assert.Equal(2, vSteps.Length);
+            Assert.Matches("^NewCall;" + vCall + ";;eDirIncoming;[0-9.]{10} [0-9:]{8};[0-9.]{10} [0-9:]{8};eCSOffered;Zora Zahn;c1;DATEV_Adressaten;0911 1;Bemerkung \\d+$", vSteps[0]);
+            Assert.Matches("^CallStateChanged;" + vCall + ";;eDirIncoming;.*;eCSConnected;Zora Zahn;c1;", vSteps[1]);
         }
 
         [Fact]

@@ -67,25 +67,25 @@ namespace Datev
 			if (callTableList.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
-				callTableData2 = callTableList.First();
+				callTableData2 = callTableList.Last();
 				callTableData.End = callTableData2.End;
 			}
 			else if (callTableList3.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
-				callTableData2 = callTableList3.First();
+				callTableData2 = callTableList3.Last();
 				callTableData.End = callTableData2.End;
 			}
 			else if (callTableList2.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in "verbunden will aufgelegt werden"
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
-				callTableData2 = callTableList2.First();
+				callTableData2 = callTableList2.Last();
 				callTableData.End = DateTime.Now;
 			}
 			else if (callTableList4.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in rufend will aufgelegt werden
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
-				callTableData2 = callTableList4.First();
+				callTableData2 = callTableList4.Last();
 				callTableData.End = DateTime.Now;
 			}
 			else

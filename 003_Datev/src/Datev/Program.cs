@@ -1,13 +1,16 @@
 /*
  * The start of the DATEV CTI simulator: creates BL (which registers the adapter for the DATEV office
  * software), loads the contact and institution lists, then reads typed commands until quit, one per
- * BL operation; "help" prints them (CtiSimResource.HelpContent).
+ * BL operation; "help" prints them (CtiSimResource.HelpContent). "record" starts a script recording,
+ * which BL ends when it is disposed.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Datev.Cti.Buddylib;
+using Datev.Cti.CTI_Script.Recorder;
+using Datev.Cti.CTI_Script.Writer.Interface;
 
 namespace Datev
 {
@@ -107,6 +110,10 @@ namespace Datev
                 case "com":
                     uint result = bl.SetCOMSystem((ComToggleState)Enum.Parse(typeof(ComToggleState), rest, true));
                     output.WriteLine("COM mode " + (bl.showTEL09 ? ComToggleState.TEL009 : bl.comToggleState) + ", result 0x" + result.ToString("X8"));
+                    break;
+                case "record":
+                    bl.scriptWriter = new ScriptWriter(new ScriptRecorder());
+                    output.WriteLine(bl.scriptWriter.StartRecording(rest) ? "Recording to " + rest : "Recording to " + rest + " could not start");
                     break;
                 case "help": output.WriteLine(CtiSimResource.HelpContent); break;
                 case "quit": bl.m_bQuit = true; break;
