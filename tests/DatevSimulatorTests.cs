@@ -146,7 +146,7 @@ namespace Tests
         public void CallTableRoundTripsThroughCsvAndXml()
         {
             string vCsv = Path.Combine(mData, "table.csv"), vXml = Path.Combine(mData, "table.xml");
-            File.WriteAllLines(vCsv, new[] { "header", "NewCall;c1;0911 1;a1;Zora Zahn;05.06.2024 10:00:00;13.06.2024 10:05:00;Eingehend;Beendet;Bemerkung 1;s1;DATEV_Adressaten;638532000000000000" });
+            File.WriteAllLines(vCsv, new[] { "header", "NewCall;c1;0911 1;a1;Zora Zahn;05.06.2024 10:00:00;13.06.2024 10:05:00;Eingehend;Beendet;\"Bemerkung; \"\"1\"\"\";s1;DATEV_Adressaten;638532000000000000" });
             CultureInfo vCulture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             try
@@ -154,7 +154,7 @@ namespace Tests
                 var vRun = new DatevRun(true, mData, "importcsv " + vCsv, "newcall 0911 1", "exportxml " + vXml, "table", "importxml " + vXml, "table", "exportcsv " + vCsv, "importcsv " + vCsv, "table");
 
                 var vTables = vRun.Lines.Select((l, i) => l == "table" ? i : -1).Where(i => i >= 0).Select(i => vRun.Lines.Skip(i + 1).TakeWhile(l => Regex.IsMatch(l, @"^\d+;")).ToList()).ToList();
-                Assert.Equal("0;NewCall;c1;0911 1;a1;Zora Zahn;05.06.2024 10:00:00;13.06.2024 10:05:00;Eingehend;Beendet;Bemerkung 1;s1;DATEV_Adressaten;638532000000000000", vTables[0][0]);
+                Assert.Equal("0;NewCall;c1;0911 1;a1;Zora Zahn;05.06.2024 10:00:00;13.06.2024 10:05:00;Eingehend;Beendet;\"Bemerkung; \"\"1\"\"\";s1;DATEV_Adressaten;638532000000000000", vTables[0][0]);
                 Assert.Equal(vTables[0], vTables[1]);
                 Assert.Equal(vTables[0], vTables[2]);
             }

@@ -64,14 +64,17 @@ namespace Tests
                 new XElement(cInstitutions + "Anschriften", Address(cInstitutions, "GK", "")),
                 new XElement(cInstitutions + "Kommunikationen", Comm(cInstitutions, 1, "0911 1930", "Zentrale", "+499111930"), Comm(cInstitutions, 5, "0911 1932"), Comm(cInstitutions, 6, "4711", "Nr"), Comm(cInstitutions, 6, "4712", "Nr2")));
 
-            using (new SddData(new[] { vPerson, vCompany, vInactive, vNoPhone }, vInstitution))
+            var vNameless = new XElement(cInstitutions + "TELEFONIE", new XAttribute("ID", "FA-2"), new XElement(cInstitutions + "Kommunikationen", Comm(cInstitutions, 1, "0911 1940")));
+
+            using (new SddData(new[] { vPerson, vCompany, vInactive, vNoPhone }, new[] { vInstitution, vNameless }))
             {
                 var vRun = new HostRun("TDatasourceDatev", "{}", "--guid", "g1");
 
                 Assert.Equal(0, vRun.ExitCode);
                 Assert.Equal(51, vRun.Fields.Count);
                 Assert.All(vRun.Rows, r => Assert.Equal(51, r.Length));
-                Assert.Equal(new[] { Id(1), Id(2), Id(3), "FA-1" }, vRun.Records.Select(r => r["Id"]));
+                Assert.Equal(new[] { Id(1), Id(2), Id(3), "FA-1", "FA-2" }, vRun.Records.Select(r => r["Id"]));
+                Assert.Equal(new[] { "", "0911 1940" }, new[] { vRun.Records[4]["Name"], vRun.Records[4]["PhoneNumber"] });
                 var vMax = vRun.Records[0];
                 Assert.Equal(new[] { "Büro (Max Mustermann)", "DATEV_Adressaten", "0911 1", "+499111", "Büro", "Max Mustermann", "Maxi", "Person", "natürliche Person", "0" },
                     new[] { "Caption", "DatevDatasource", "PhoneNumber", "PhoneNormalizedNumber", "PhoneLabel", "Name", "AliasName", "ContactType", "TypeLabel", "IsBusinessLocation" }.Select(f => vMax[f]));

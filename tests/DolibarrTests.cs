@@ -36,6 +36,7 @@ namespace Tests
 
                 Assert.Equal(0, vRun.ExitCode);
                 Assert.Equal(new[] { "ID", "Phone", "Email", "Country", "Address", "City", "PopUpUri", "PostalCode", "DisplayName", "Type" }, vRun.Fields);
+                Assert.Equal(new[] { "Number", "Phone", "Email", "Country", "Address", "City", "URL", "Text", "Text", "Text" }, vRun.FieldTypes);
                 Assert.Equal(99 + 2 + 2 + 2, vRun.Rows.Count);
                 Assert.Equal(new[] { "100", "+3120000100", "c100@example.com", "NL", "Street 100", "Amsterdam", "https://erp.example/societe/card.php?socid=100", "1000", "Company 100", "Third Party" }, vRun.Rows[98]);
                 Assert.DoesNotContain(vRun.Records, r => r["ID"] == "50" || r["ID"] == "112");

@@ -61,6 +61,8 @@ namespace Tests
 
         public List<string> Fields => Lines.Where(l => l[0] == "Field").Select(l => l[1]).ToList();
 
+        public List<string> FieldTypes => Lines.Where(l => l[0] == "Field").Select(l => l[3]).ToList();
+
         public List<string[]> Rows => Lines.Where(l => l[0] == "Row").Select(l => l.Skip(1).ToArray()).ToList();
 
         public JToken Info(string aKey) => JToken.Parse(Lines.Single(l => l[0] == "Info" && l[1] == aKey)[2]);

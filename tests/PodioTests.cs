@@ -1,5 +1,6 @@
 // 001_SysaTor: Podio contacts through the example host and the fake Podio API.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -34,6 +35,7 @@ namespace Tests
 
                 Assert.Equal(0, vRun.ExitCode);
                 Assert.Equal(new[] { "Phone", "ID", "DisplayName", "Email", "PhoneType", "PopUpUri" }, vRun.Fields);
+                Assert.Equal(new[] { "String", "Integer", "String", "Email", "String", "Uri" }, vRun.FieldTypes);
                 Assert.Equal(512, vRun.Rows.Count);
                 Assert.Equal(new[] { "+3120000510", "510", "Person 510", "p510@acme.example", "work", "https://podio.com/acme/contacts/apps/contacts/items/510" }, vRun.Rows[509]);
                 Assert.Equal(new[] { "+3161", "+3130" }, vRun.Rows.Where(r => r[1] == "7000").Select(r => r[0]));
@@ -43,6 +45,26 @@ namespace Tests
                 Assert.StartsWith("podio-access-", (string)vSettings["AccessToken"]);
                 Assert.InRange((DateTime)vSettings["TokenExpiresAt"], DateTime.UtcNow.AddMinutes(55), DateTime.UtcNow.AddMinutes(61));
                 Assert.Equal(new[] { "RefreshToken", "podio-refresh-1" }, vRun.Lines.Last());
+            }
+        }
+
+        [Fact]
+        public void ASecondDataRequestAfterAPreviewImportsEveryContactOnce()
+        {
+            using (new FakeApi(Data()))
+            {
+                var vPodio = new SysaTor.TDatasourcePodio();
+                vPodio.Initialize("{\"RefreshToken\":\"known\"}", true);
+                int vIndex = 0;
+                Assert.True(vPodio.BeginGetData(new CloudCTI.Datasource2.TDatasourceDataRequest()));
+                Assert.True(vPodio.GetData(ref vIndex, 10, null, new List<string[]>()));
+
+                var vRows = new List<string[]>();
+                Assert.True(vPodio.BeginGetData(new CloudCTI.Datasource2.TDatasourceDataRequest()));
+                while (vPodio.GetData(ref vIndex, 1000, null, vRows)) { }
+
+                Assert.Equal(512, vRows.Count);
+                Assert.Equal(512, vRows.Select(r => r[0]).Distinct().Count());
             }
         }
 

@@ -395,7 +395,7 @@ namespace SysaTor
             {
                 Identifier = "DisplayName",
                 FieldLabel = "DisplayName",
-                FieldType = TDatasourceFieldTypeEnum.Integer,
+                FieldType = TDatasourceFieldTypeEnum.String,
                 Disabled = false
             });
 
@@ -411,7 +411,7 @@ namespace SysaTor
             {
                 Identifier = "PhoneType",
                 FieldLabel = "PhoneType",
-                FieldType = TDatasourceFieldTypeEnum.Integer,
+                FieldType = TDatasourceFieldTypeEnum.String,
                 Disabled = false
             });
 
@@ -532,6 +532,8 @@ namespace SysaTor
                     LogErrorAndThrow("No application found");
                 }
 
+                // Each data request lists the apps anew, so an earlier request's records go.
+                mApps.Clear();
                 foreach (var vApp in vAppContacts)
                 {
                     if (vApp == null || !vApp.app_id.HasValue || string.IsNullOrEmpty(vApp.url_label) )

@@ -483,7 +483,7 @@ namespace BELMEVIODatasourceDolibarr
             {
                 Identifier = "PostalCode",
                 FieldLabel = "PostalCode",
-                FieldType = TDatasourceFieldTypeEnum.Number,
+                FieldType = TDatasourceFieldTypeEnum.Text,
                 Disabled = false
             });
 
@@ -499,7 +499,7 @@ namespace BELMEVIODatasourceDolibarr
             {
                 Identifier = "Type",
                 FieldLabel = "Type",
-                FieldType = TDatasourceFieldTypeEnum.Number,
+                FieldType = TDatasourceFieldTypeEnum.Text,
                 Disabled = false
             });
         }

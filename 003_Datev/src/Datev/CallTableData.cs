@@ -1,7 +1,9 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Resources;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Datev
@@ -394,7 +396,7 @@ namespace Datev
 
         internal void CSVImport(string csvText)
         {
-            string[] arrSubstrings = csvText.Split(m_Separator);
+            string[] arrSubstrings = CSVSplit(csvText);
 			strAction = arrSubstrings[(int)CallTableColumns.ACTION];
 			CallID = arrSubstrings[(int)CallTableColumns.CALLID];
 			AdressatenID = arrSubstrings[(int)CallTableColumns.ADRESSATENID];
@@ -415,21 +417,69 @@ namespace Datev
             string returnValue = String.Empty;
 
 			returnValue = returnValue + Action.ToString() + m_Separator;
-			returnValue = returnValue + CallID + m_Separator;
-			returnValue = returnValue + CalledNumber + m_Separator;
-			returnValue = returnValue + AdressatenID + m_Separator;
-			returnValue = returnValue + Adressatenname + m_Separator;
+			returnValue = returnValue + CSVField(CallID) + m_Separator;
+			returnValue = returnValue + CSVField(CalledNumber) + m_Separator;
+			returnValue = returnValue + CSVField(AdressatenID) + m_Separator;
+			returnValue = returnValue + CSVField(Adressatenname) + m_Separator;
 			returnValue = returnValue + strBegin + m_Separator;
 			returnValue = returnValue + strEnd + m_Separator;
 			returnValue = returnValue + strDirection + m_Separator;
 			returnValue = returnValue + strCallState + m_Separator;
-			returnValue = returnValue + Note + m_Separator;
-			returnValue = returnValue + SyncID + m_Separator;
-			returnValue = returnValue + DataSource + m_Separator;
+			returnValue = returnValue + CSVField(Note) + m_Separator;
+			returnValue = returnValue + CSVField(SyncID) + m_Separator;
+			returnValue = returnValue + CSVField(DataSource) + m_Separator;
 			returnValue = returnValue + strTimeStamp;
 
 			return returnValue;
         }
+
+		/// <summary>
+		/// A value that holds the separator or a quote is quoted, with its quotes doubled, so that
+		/// CSVSplit gives it back whole.
+		/// </summary>
+		private string CSVField(string value)
+		{
+			if (value == null || (value.IndexOf(m_Separator) < 0 && value.IndexOf('"') < 0))
+			{
+				return value;
+			}
+			return "\"" + value.Replace("\"", "\"\"") + "\"";
+		}
+
+		/// <summary>
+		/// Splits a line at the separators outside quotes; a quote opens a value only at its start,
+		/// and a doubled quote inside it stands for one quote.
+		/// </summary>
+		private string[] CSVSplit(string csvText)
+		{
+			List<string> values = new List<string>();
+			StringBuilder value = new StringBuilder();
+			bool quoted = false;
+			for (int i = 0; i < csvText.Length; i++)
+			{
+				char c = csvText[i];
+				if (quoted && c == '"' && i + 1 < csvText.Length && csvText[i + 1] == '"')
+				{
+					value.Append(c);
+					i++;
+				}
+				else if (c == '"' && (quoted || value.Length == 0))
+				{
+					quoted = !quoted;
+				}
+				else if (c == m_Separator && !quoted)
+				{
+					values.Add(value.ToString());
+					value.Clear();
+				}
+				else
+				{
+					value.Append(c);
+				}
+			}
+			values.Add(value.ToString());
+			return values.ToArray();
+		}
 
 		 internal void XMLImport(XElement node)
         {

@@ -92,7 +92,7 @@ namespace JalsaRia
                                     newLine.Add(!string.IsNullOrEmpty(phone.Label) ? phone.Label + " (" + contactName + ")" : contactName + " (" + phone.Number + ")"); //caption
                                     newLine.Add("DATEV_Adressaten");
                                     newLine.Add(phone.Number);
-                                    newLine.Add(phone.NormalizedNumber);
+                                    newLine.Add(phone.NormalizedNumber ?? "");
                                     newLine.Add(phone.Label ?? "");
                                     newLine.Add(contactName);
                                     newLine.Add(contact.ShortName ?? "");
@@ -198,7 +198,7 @@ namespace JalsaRia
                                     newLine.Add(phone.Number);
                                     newLine.Add(phone.NormalizedNumber ?? "");
                                     newLine.Add(phone.Label ?? "");
-                                    newLine.Add(institution.Name); //Name (alle Felder werden bis auf die Institution möglichst befüllt)
+                                    newLine.Add(institution.Name ?? ""); //Name (alle Felder werden bis auf die Institution möglichst befüllt)
                                     newLine.Add("");
                                     newLine.Add("");
                                     newLine.Add("");
