@@ -34,6 +34,7 @@ namespace Tests
 
                 Assert.Equal(0, vRun.ExitCode);
                 Assert.Equal(new[] { "Phone", "ID", "DisplayName", "City", "Country", "PostalCode", "Email", "Address", "PopUpUri", "Organization" }, vRun.Fields);
+                Assert.Equal("DATASOURCE_FIELDTYPE_STRING", vRun.FieldTypes[5]);
                 Assert.Equal(104, vRun.Rows.Count);
                 Assert.Equal(new[] { "0113 1", "501", "Oliver Smith", "Leeds", "West Yorkshire", "LS1 1AA", "oliver@smith.example", "1 High Street Flat 2", "https://agency.example/contacts/501/update", "Smith Lettings" }, vRun.Rows[100]);
                 Assert.Equal("07700", vRun.Rows[101][0]);

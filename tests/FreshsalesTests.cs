@@ -45,6 +45,7 @@ namespace Tests
 
                 Assert.Equal(0, vRun.ExitCode);
                 Assert.Equal(new[] { "Phone", "ID", "DisplayName", "JobTitle", "City", "State", "PostalCode", "Country", "Email", "Address", "PopUpUri" }, vRun.Fields);
+                Assert.Equal(new[] { "PHONE", "INT", "STRING", "STRING", "ADDRESS", "STRING", "STRING", "COUNTRY", "EMAIL", "LONGSTRING", "URI" }, vRun.FieldTypes);
                 Assert.Equal(151, vRun.Rows.Count);
                 Assert.Equal(new[] { "+17035559999", "1", "Contact 1", "CTO", "Arlington", "", "", "", "c1@example.org", "", "https://acme.myfreshsales.com/crm/sales/contacts/1" }, vRun.Rows[0]);
                 Assert.Equal(new[] { "+17035550001", "1" }, vRun.Rows[1].Take(2));

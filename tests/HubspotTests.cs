@@ -104,6 +104,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOlderVersionGivesItsOwnFieldsWithARowPerNumber()
+        {
+            using (new TempRegistry())
+            using (new FakeApi(Data(new[] { "known" }, aFillers: 0)))
+            {
+                var vRun = new HostRun(cHost, new { RefreshToken = "known", DatasourceVersion = "1" }, "--guid", Guid());
+
+                Assert.Equal(0, vRun.ExitCode);
+                Assert.Equal(new[] { "ID", "DisplayName", "Phone", "TelephoneNumberType", "Type", "PopUpUri" }, vRun.Fields);
+                Assert.Equal(new[] { "201", "Acme", "+3120", "phone", "Company", "https://app.hubspot.com/contacts/7/company/201" }, vRun.Rows[0]);
+                Assert.Equal(new[] { "101", "Anna Smit", "+3162", "mobilephone", "Contact" }, vRun.Rows[3].Take(5));
+            }
+        }
+
+        [Fact]
         public void ASecondImportRefreshesFromTheStoredRotatedTokenUnlessTheSettingsBringANewOne()
         {
             string vGuid = Guid();

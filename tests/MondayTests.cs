@@ -61,6 +61,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheBaseIsGivenTheSuppliedSettings()
+        {
+            const string cSettings = "{\"ApiToken\":\"token\",\"Domain\":\"acme\",\"BoardId\":\"7\"}";
+            var vMonday = new BELMEVIODatasourceMonday.TDatasourceMonday();
+            vMonday.Initialize(cSettings, true);
+
+            Assert.Equal(cSettings, vMonday.DatasourceSettings);
+        }
+
+        [Fact]
         public void BadSettingsGiveTheirMessages()
         {
             using (new FakeApi(Data()))

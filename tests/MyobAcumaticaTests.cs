@@ -6,7 +6,7 @@ namespace Tests
 {
     public class MyobAcumaticaTests
     {
-        private static object Data()
+        private static object Data(string aSecret = "csecret", string aPassword = "pw")
         {
             // 101 contacts: two pages of $top=100. Contact 5 has no phone, 6 one number twice and a second.
             var vContacts = Enumerable.Range(1, 101).Select(i => new
@@ -14,12 +14,12 @@ namespace Tests
                 ContactID = i, DisplayName = "Person " + i, CompanyName = "Company " + i, Email = "p" + i + "@example.com", JobTitle = "Buyer",
                 Phone1 = i == 5 ? null : "+6129" + i.ToString("D6"), Phone2 = i == 6 ? "+6129000006" : null, Phone3 = i == 6 ? "+61400000006" : null
             });
-            return new { myob = new { client_id = "client", client_secret = "csecret", users = new { admin = "pw" }, refresh_tokens = new[] { "known" }, contacts = vContacts } };
+            return new { myob = new { client_id = "client", client_secret = aSecret, users = new { admin = aPassword }, refresh_tokens = new[] { "known" }, contacts = vContacts } };
         }
 
-        private static object Settings(string aPassword = "pw", string aRefreshToken = null)
+        private static object Settings(string aPassword = "pw", string aRefreshToken = null, string aSecret = "csecret")
         {
-            return new { InstanceUrl = "acme", Username = "admin", Password = aPassword, ClientId = "client", ClientSecret = "csecret", RefreshToken = aRefreshToken };
+            return new { InstanceUrl = "acme", Username = "admin", Password = aPassword, ClientId = "client", ClientSecret = aSecret, RefreshToken = aRefreshToken };
         }
 
         [Fact]
@@ -57,6 +57,17 @@ namespace Tests
                 Assert.Equal(0, vStale.ExitCode);
                 Assert.Equal(101, vStale.Rows.Count);
                 Assert.Contains("MYOB Acumatica refreshing token failed", vStale.Errors);
+            }
+        }
+
+        [Fact]
+        public void CredentialsWithFormCharactersReachTheServiceIntactInEveryGrant()
+        {
+            using (new FakeApi(Data("c&s=+%", "p&w=+% 1")))
+            {
+                Assert.Equal(101, new HostRun("TDatasourceMYOBAcumatica", Settings("p&w=+% 1", null, "c&s=+%")).Rows.Count);
+                Assert.Equal(101, new HostRun("TDatasourceMYOBAcumatica", Settings("p&w=+% 1", "stale", "c&s=+%")).Rows.Count);
+                Assert.Equal(101, new HostRun("TDatasourceMYOBAcumatica", Settings("wrong", "known", "c&s=+%")).Rows.Count);
             }
         }
 

@@ -56,6 +56,33 @@ namespace Tests
         }
 
         [Fact]
+        public void PagesThatTheServiceCutsShortAreReadToTheEnd()
+        {
+            // 600 persons, deals and leads: more than the 500 a page that the service gives at most.
+            var vIds = Enumerable.Range(1, 600);
+            using (new FakeApi(new
+            {
+                pipedrive = new
+                {
+                    company = "acme",
+                    api_tokens = new[] { "token" },
+                    persons = vIds.Select(i => new { id = i, first_name = "P" + i, last_name = "", phone = new[] { new { value = "+49" + i } } }),
+                    deals = vIds.Select(i => new { id = 1000 + i, person_id = (int?)i, update_time = "2024-01-01 10:00:00" }),
+                    leads = vIds.Select(i => new { id = "lead-" + i, person_id = (int?)i, update_time = "2024-03-01T10:00:00.000Z" }),
+                    users = new object[0]
+                }
+            }))
+            {
+                var vRun = new HostRun("TDatasourcePipeDrive", new { Url = "acme", ApiToken = "token" }, "--guid", "g1");
+
+                Assert.Equal(0, vRun.ExitCode);
+                Assert.Equal(600, vRun.Rows.Count);
+                var vLast = vRun.Records.Single(r => r["ID"] == "600");
+                Assert.Equal(new[] { "+49600", "https://acme.pipedrive.com/deal/1600", "https://acme.pipedrive.com/leads/inbox/lead-600" }, new[] { vLast["Phone"], vLast["LastDealPopUpUri"], vLast["LastLeadPopUpUri"] });
+            }
+        }
+
+        [Fact]
         public void BadSettingsGiveTheirMessages()
         {
             using (new FakeApi(Data()))

@@ -220,7 +220,7 @@ namespace BELMEVIODatasourceMYOBAcumatica
 			// Refresh the tokens if a refresh token was supplied.
 			if (!string.IsNullOrEmpty(aRefreshToken))
 			{
-				var data = $"grant_type=refresh_token&client_id={mSettings.ClientId}&client_secret={mSettings.ClientSecret}&refresh_token={aRefreshToken}";
+				var data = $"grant_type=refresh_token&client_id={Uri.EscapeDataString(mSettings.ClientId)}&client_secret={Uri.EscapeDataString(mSettings.ClientSecret)}&refresh_token={Uri.EscapeDataString(aRefreshToken)}";
 				try
 				{
 					HttpPost(mDomain + "/identity/connect/token",
@@ -253,7 +253,7 @@ namespace BELMEVIODatasourceMYOBAcumatica
 
 			if (string.IsNullOrEmpty(mAccessToken))
 			{
-				var data = $"grant_type=password&client_id={mSettings.ClientId}&client_secret={mSettings.ClientSecret}&username={mSettings.Username}&password={mSettings.Password}&scope=openid profile api offline_access";
+				var data = $"grant_type=password&client_id={Uri.EscapeDataString(mSettings.ClientId)}&client_secret={Uri.EscapeDataString(mSettings.ClientSecret)}&username={Uri.EscapeDataString(mSettings.Username)}&password={Uri.EscapeDataString(mSettings.Password)}&scope=openid profile api offline_access";
 				HttpPost(mDomain + "/identity/connect/token",
 					data,
 					"application/x-www-form-urlencoded",
@@ -268,6 +268,10 @@ namespace BELMEVIODatasourceMYOBAcumatica
 				{
 					mAccessToken = responseObject.access_token ?? "";
 					mRefreshToken = responseObject.refresh_token ?? "";
+					if (responseObject.expires_in.HasValue)
+					{
+						mTokenExpiresAt = DateTime.UtcNow.AddSeconds(responseObject.expires_in.Value);
+					}
 				}
 			}
 
@@ -311,7 +315,7 @@ namespace BELMEVIODatasourceMYOBAcumatica
 			mDomain = mSettings.InstanceUrl.TrimEnd('/');
 
 			// Add protocol and domain tail if needed
-			string protocol = mDomain.StartsWith("https://") ? "" : mDomain.StartsWith("//") ? "https:" : "https://";
+			string protocol = mDomain.StartsWith("https://") || mDomain.StartsWith("http://") ? "" : mDomain.StartsWith("//") ? "https:" : "https://";
 			string domainTail = mDomain.EndsWith(".myobadvanced.com") ? "" : ".myobadvanced.com";
 
 			mDomain = protocol + mDomain + domainTail;
@@ -319,7 +323,7 @@ namespace BELMEVIODatasourceMYOBAcumatica
 			// If no refresh token, we're single-auth
 			if (string.IsNullOrEmpty(mSettings.RefreshToken))
 			{
-				var data = $"grant_type=password&client_id={mSettings.ClientId}&client_secret={mSettings.ClientSecret}&username={mSettings.Username}&password={mSettings.Password}&scope=openid profile api offline_access";
+				var data = $"grant_type=password&client_id={Uri.EscapeDataString(mSettings.ClientId)}&client_secret={Uri.EscapeDataString(mSettings.ClientSecret)}&username={Uri.EscapeDataString(mSettings.Username)}&password={Uri.EscapeDataString(mSettings.Password)}&scope=openid profile api offline_access";
 				HttpPost(mDomain + "/identity/connect/token",
 					data,
 					"application/x-www-form-urlencoded",
@@ -334,6 +338,10 @@ namespace BELMEVIODatasourceMYOBAcumatica
 				{
 					mSettings.AccessToken = responseObject.access_token;
 					mSettings.RefreshToken = responseObject.refresh_token;
+					if (responseObject.expires_in.HasValue)
+					{
+						mTokenExpiresAt = DateTime.UtcNow.AddSeconds(responseObject.expires_in.Value);
+					}
 				}
 			}
 

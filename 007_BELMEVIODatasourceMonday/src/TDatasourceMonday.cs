@@ -373,7 +373,7 @@ namespace BELMEVIODatasourceMonday
 
         protected override void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
         {
-            base.InitializeDatasource(JsonConvert.SerializeObject(mSettings), aFullImport);
+            base.InitializeDatasource(aJsonDatasourceSettings, aFullImport);
 
             mSettings = JsonConvert.DeserializeObject<MondaySettings>(aJsonDatasourceSettings);
 
@@ -394,7 +394,7 @@ namespace BELMEVIODatasourceMonday
 
             //format url -- add https:// and .monday.com
             mBaseDomain = mSettings.Domain.TrimEnd('/');
-            var prefix = mBaseDomain.StartsWith("https://") ? "" : "https://";
+            var prefix = mBaseDomain.StartsWith("https://") || mBaseDomain.StartsWith("http://") ? "" : "https://";
             var suffix = mBaseDomain.EndsWith(".monday.com") ? "" : ".monday.com";
             mBaseDomain = prefix + mBaseDomain + suffix;
         }

@@ -199,6 +199,13 @@ namespace BELMEVIODatasourceFysioManager
                             lResult.Add(lValue);
                             lValue = "";
                         }
+                        else if (lChar == '"')
+                        {
+                            //A doubled quote inside quotes stands for one quote
+                            lValue = lValue + lChar.ToString();
+                            lAfterQuote = false;
+                            lQuoted = true;
+                        }
                         else
                         {
                             //We have a problem, don't import the line

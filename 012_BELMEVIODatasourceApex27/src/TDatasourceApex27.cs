@@ -339,7 +339,7 @@ namespace BELMEVIODatasourceApex27
             {
                 Identifier = TDatasourceRequiredFields.cPostalCode,
                 FieldLabel = TDatasourceRequiredFields.cPostalCode,
-                FieldType = TDatasourceFieldTypeEnum.DATASOURCE_FIELDTYPE_ID,
+                FieldType = TDatasourceFieldTypeEnum.DATASOURCE_FIELDTYPE_STRING,
                 Disabled = false
             });
             AddDatasourceField(new TDatasourceField

@@ -252,7 +252,7 @@ namespace BELMEVIODatasourcePipeDrive
 
             // Add required parts to the domain
             mDomain = mSettings.Url.TrimEnd('/');
-            string lProtocol = mDomain.StartsWith("https://") ? "" : (mDomain.StartsWith("//") ? "https:" : "https://");
+            string lProtocol = mDomain.StartsWith("https://") || mDomain.StartsWith("http://") ? "" : (mDomain.StartsWith("//") ? "https:" : "https://");
             string lSuffix = mDomain.EndsWith(".pipedrive.com") ? "" : ".pipedrive.com";
             mDomain = lProtocol + mDomain + lSuffix;
 
@@ -298,7 +298,7 @@ namespace BELMEVIODatasourcePipeDrive
                             }
                         }
                     }
-                    lStart += 10000;
+                    lStart = curCount;
                 } catch (System.Net.WebException ex1) {
                     Failed = true;
                     string lResponse = "";
@@ -354,7 +354,7 @@ namespace BELMEVIODatasourcePipeDrive
                             }
                         }
                     }
-                    lStart += 10000;
+                    lStart = curCount;
                 } catch (System.Net.WebException ex1) {
                     Failed = true;
                     string lResponse = "";
@@ -410,7 +410,7 @@ namespace BELMEVIODatasourcePipeDrive
                             }
                         }
                     }
-                    lStart += 1000;
+                    lStart = curCount;
                 } catch (System.Net.WebException ex1) {
                     Failed = true;
                     string lResponse = "";

@@ -278,10 +278,10 @@ namespace BELMEVIODatasourceFreshsales
             AddDatasourceField(new TDatasourceField { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.PHONE, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "ID", FieldLabel = "ID", FieldType = TDatasourceFieldTypeEnum.INT, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = TDatasourceFieldTypeEnum.STRING, Disabled = false });
-            AddDatasourceField(new TDatasourceField { Identifier = "JobTitle", FieldLabel = "JobTitle", FieldType = TDatasourceFieldTypeEnum.INT, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "JobTitle", FieldLabel = "JobTitle", FieldType = TDatasourceFieldTypeEnum.STRING, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "City", FieldLabel = "City", FieldType = TDatasourceFieldTypeEnum.ADDRESS, Disabled = false });
-            AddDatasourceField(new TDatasourceField { Identifier = "State", FieldLabel = "State", FieldType = TDatasourceFieldTypeEnum.INT, Disabled = false });
-            AddDatasourceField(new TDatasourceField { Identifier = "PostalCode", FieldLabel = "PostalCode", FieldType = TDatasourceFieldTypeEnum.INT, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "State", FieldLabel = "State", FieldType = TDatasourceFieldTypeEnum.STRING, Disabled = false });
+            AddDatasourceField(new TDatasourceField { Identifier = "PostalCode", FieldLabel = "PostalCode", FieldType = TDatasourceFieldTypeEnum.STRING, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "Country", FieldLabel = "Country", FieldType = TDatasourceFieldTypeEnum.COUNTRY, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "Email", FieldLabel = "Email", FieldType = TDatasourceFieldTypeEnum.EMAIL, Disabled = false });
             AddDatasourceField(new TDatasourceField { Identifier = "Address", FieldLabel = "Address", FieldType = TDatasourceFieldTypeEnum.LONGSTRING, Disabled = false });

@@ -346,6 +346,17 @@ namespace DrateDor
 
     protected override void CreateDatasourceFields()
     {
+      if (!new string[] { "2", "3" }.Contains(mSettings.DatasourceVersion))
+      {
+        // Original layout of one record per number, in the order the rows are built
+        AddDatasourceField(new TDatasourceField() { Identifier = "ID", FieldLabel = "ID", FieldType = TDatasourceFieldTypeEnum.dsftText, Disabled = false });
+        AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "Name", FieldType = TDatasourceFieldTypeEnum.dsftText, Disabled = false });
+        AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.dsftPhone, Disabled = false });
+        AddDatasourceField(new TDatasourceField() { Identifier = "TelephoneNumberType", FieldLabel = "TelephoneNumberType", FieldType = TDatasourceFieldTypeEnum.dsftText, Disabled = false });
+        AddDatasourceField(new TDatasourceField() { Identifier = "Type", FieldLabel = "Type", FieldType = TDatasourceFieldTypeEnum.dsftText, Disabled = false });
+        AddDatasourceField(new TDatasourceField() { Identifier = "PopUpUri", FieldLabel = "PopUpUri", FieldType = TDatasourceFieldTypeEnum.dsftPopupUri, Disabled = false });
+        return;
+      }
       AddDatasourceField(new TDatasourceField() { Identifier = "Phone", FieldLabel = "Phone", FieldType = TDatasourceFieldTypeEnum.dsftPhone, Disabled = false });
       AddDatasourceField(new TDatasourceField() { Identifier = "DisplayName", FieldLabel = "Name", FieldType = TDatasourceFieldTypeEnum.dsftText, Disabled = false });
       AddDatasourceField(new TDatasourceField() { Identifier = "Organization", FieldLabel = "Organization", FieldType = TDatasourceFieldTypeEnum.dsftOrganization, Disabled = false });
@@ -482,7 +493,7 @@ namespace DrateDor
 
       try
       {
-        RegistryKey rk = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey);
+        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey))
         if (rk != null)
         {
           string refreshTokenKey = IntegrationGuid + "_refreshtoken";
@@ -510,7 +521,7 @@ namespace DrateDor
 
       try
       {
-        RegistryKey rk = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Registry.LocalMachine.CreateSubKey(cTokensRegistryKey);
+        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(cTokensRegistryKey, true) ?? Registry.LocalMachine.CreateSubKey(cTokensRegistryKey))
         if (rk != null)
         {
           string refreshTokenKey = IntegrationGuid + "_refreshtoken";
@@ -817,9 +828,11 @@ namespace DrateDor
         try
         {
           byte[] formBytes = Encoding.UTF8.GetBytes(body);
-          System.IO.Stream post = req.GetRequestStream();
-          post.Write(formBytes, 0, formBytes.Length);
-          post.Close();
+          using (System.IO.Stream post = req.GetRequestStream())
+          {
+            post.Write(formBytes, 0, formBytes.Length);
+            post.Close();
+          }
         }
         catch (Exception e)
         {

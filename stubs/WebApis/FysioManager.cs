@@ -66,7 +66,7 @@ namespace WebApis
         /// <summary>A CSV value, quoted where it holds a comma.</summary>
         private static string Csv(string aValue)
         {
-            return (aValue ?? "").Contains(",") ? "\"" + aValue + "\"" : aValue ?? "";
+            return (aValue ?? "").Contains(",") || (aValue ?? "").Contains("\"") ? "\"" + aValue.Replace("\"", "\"\"") + "\"" : aValue ?? "";
         }
     }
 }

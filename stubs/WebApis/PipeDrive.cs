@@ -8,8 +8,8 @@
  *     "deals": [ { "id": 1, "person_id": 1, "update_time": "2024-01-01 10:00:00" } ],
  *     "leads": [ { "id": "uuid", "person_id": 1, "update_time": "2024-03-01T10:00:00.000Z" } ],
  *     "users": [ { "id": 1, "name": "..", "email": "..", "phone": ".." } ] }
- * The api_token goes in the query. Lists page by start and limit, with {"data":null} past the end;
- * users come whole.
+ * The api_token goes in the query. Lists page by start and limit, at most 500 items a page as
+ * Pipedrive's own API gives, with {"data":null} past the end; users come whole.
  */
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -61,6 +61,7 @@ namespace WebApis
             {
                 vLimit = 100;
             }
+            vLimit = System.Math.Min(vLimit, 500);
             var vPage = Page(vItems, vStart, vLimit);
             bool vMore = vStart + vLimit < vItems.Count;
             var vPagination = new JObject { ["start"] = vStart, ["limit"] = vLimit, ["more_items_in_collection"] = vMore };
