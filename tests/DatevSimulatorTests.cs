@@ -151,17 +151,30 @@ namespace Tests
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             try
             {
-                var vRun = new DatevRun(true, mData, "importcsv " + vCsv, "newcall 0911 1", "exportxml " + vXml, "table", "importxml " + vXml, "table", "exportcsv " + vCsv, "importcsv " + vCsv, "table");
+                var vRun = new DatevRun(true, mData, "importcsv " + vCsv, "newcall 0911 1", "exportxml " + vXml, "table", "importxml " + vXml, "table", "exportcsv " + vCsv, "importcsv " + vCsv, "table", "exportcsv " + Path.Combine(mData, "none", "t.csv"));
 
                 var vTables = vRun.Lines.Select((l, i) => l == "table" ? i : -1).Where(i => i >= 0).Select(i => vRun.Lines.Skip(i + 1).TakeWhile(l => Regex.IsMatch(l, @"^\d+;")).ToList()).ToList();
                 Assert.Equal("0;NewCall;c1;0911 1;a1;Zora Zahn;05.06.2024 10:00:00;13.06.2024 10:05:00;Eingehend;Beendet;\"Bemerkung; \"\"1\"\"\";s1;DATEV_Adressaten;638532000000000000", vTables[0][0]);
                 Assert.Equal(vTables[0], vTables[1]);
                 Assert.Equal(vTables[0], vTables[2]);
+                Assert.StartsWith("Error: ", vRun.Lines.Last());
             }
             finally
             {
                 CultureInfo.CurrentCulture = vCulture;
             }
+        }
+
+        [Fact]
+        public void AContactWithoutALongNameComesFirst()
+        {
+            File.WriteAllText(Path.Combine(mData, "KontaktDetail.xml"), "<Browse xmlns='http://xml.datev.de/SDD/Browse/v01_2'><KontaktDetails>"
+                + Contact("c1", "1", "Zora Zahn", "") + "<KontaktDetail ID='c4' Status='1'><Kontakt><Kurzname>Ohne</Kurzname></Kontakt></KontaktDetail>" + Contact("c2", "1", "Anna Alt", "")
+                + "</KontaktDetails></Browse>");
+
+            var vRun = new DatevRun(false, mData, "contacts");
+
+            Assert.Equal(new[] { "3 contacts, 3 active, 1 institutions; type help for the commands", "contacts", "1.  [c4]: ", "2. Anna Alt [c2]: ", "3. Zora Zahn [c1]: " }, vRun.Lines);
         }
 
         [Fact]

@@ -66,7 +66,9 @@ namespace Tests
 
             var vNameless = new XElement(cInstitutions + "TELEFONIE", new XAttribute("ID", "FA-2"), new XElement(cInstitutions + "Kommunikationen", Comm(cInstitutions, 1, "0911 1940")));
 
-            using (new SddData(new[] { vPerson, vCompany, vInactive, vNoPhone }, new[] { vInstitution, vNameless }))
+            var vNoKontakt = new XElement(cContacts + "KontaktDetail", new XAttribute("ID", Id(5)), new XAttribute("Status", "1"));
+
+            using (new SddData(new[] { vPerson, vCompany, vInactive, vNoPhone, vNoKontakt }, new[] { vInstitution, vNameless }))
             {
                 var vRun = new HostRun("TDatasourceDatev", "{}", "--guid", "g1");
 
@@ -85,7 +87,7 @@ namespace Tests
                 Assert.Equal(new[] { "Firma GmbH (0911 2)", "Company", "1" }, new[] { "Caption", "ContactType", "IsBusinessLocation" }.Select(f => vRun.Records[1][f]));
                 Assert.Equal(new[] { "privat (Nur Kurzname)", "Nur Kurzname", "Contact" }, new[] { "Caption", "Name", "ContactType" }.Select(f => vRun.Records[2][f]));
                 var vFa = vRun.Records[3];
-                Assert.Equal(new[] { "Zentrale (Finanzamt)", "DATEV_Institutionen", "Finanzamt", "", "0", "Ort GK", "0911 1932", "Nr", "4711", "", "" },
+                Assert.Equal(new[] { "Zentrale (Finanzamt)", "DATEV_Institutionen", "Finanzamt", "", "0", "Ort GK", "0911 1932", "Nr", "4711", "Nr2", "4712" },
                     new[] { "Caption", "DatevDatasource", "Name", "ContactType", "IsBusinessLocation", "LargeCustomerAddressCity", "FaxNumber1", "OtherLabel1", "OtherValue1", "OtherLabel2", "OtherValue2" }.Select(f => vFa[f]));
             }
         }

@@ -506,8 +506,8 @@ namespace Datev
         }
 
         /// <summary>
-        /// Writes a header, then one line per row from CSVExport in table order; any error is
-        /// swallowed, so a failed export may leave a partial file without notice.
+        /// Writes a header, then one line per row from CSVExport in table order; an error reaches
+        /// the caller, and the file is closed either way.
         /// </summary>
         internal void ExportCSV(string filePath)
         {
@@ -525,6 +525,7 @@ namespace Datev
             }
             catch
             {
+                throw;
             }
             finally
             {

@@ -56,12 +56,12 @@ namespace Datev
         }
 
         /// <summary>
-        /// Orders by Name with culture-sensitive string comparison; AdressatenList.Init relies on
-        /// this when it sorts.
+        /// Orders by Name with culture-sensitive string comparison, a missing Name first;
+        /// AdressatenList.Init relies on this when it sorts.
         /// </summary>
         public int CompareTo(CtiListItem other)
         {
-            return Name.CompareTo(other.Name);
+            return string.Compare(Name, other.Name);
         }
     }
 }

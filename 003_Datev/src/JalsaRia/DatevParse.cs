@@ -10,7 +10,7 @@ namespace JalsaRia
 	{
 		public static List<DatevContactBase> RetrieveContacts(XDocument aXmlDocument)
 		{
-			var list = aXmlDocument.Descendants(NamespaceContacts + "KontaktDetail").Select(ParseContacts).ToList();
+			var list = aXmlDocument.Descendants(NamespaceContacts + "KontaktDetail").Where(d => d.Element(NamespaceContacts + "Kontakt") != null).Select(ParseContacts).ToList();
 			return list;
 		}
 

@@ -246,8 +246,8 @@ namespace JalsaRia
 
                                     newLine.Add(institution.Others.Count > 0 ? institution.Others[0].Label ?? "" : "");
                                     newLine.Add(institution.Others.Count > 0 ? institution.Others[0].Value ?? "" : "");
-                                    newLine.Add("");
-                                    newLine.Add("");
+                                    newLine.Add(institution.Others.Count > 1 ? institution.Others[1].Label ?? "" : "");
+                                    newLine.Add(institution.Others.Count > 1 ? institution.Others[1].Value ?? "" : "");
 
                                     newLine.Add("");
                                     newLine.Add("");
