@@ -63,10 +63,11 @@ namespace WebApis
             return true;
         }
 
-        /// <summary>A CSV value, quoted where it holds a comma.</summary>
+        /// <summary>A CSV value, quoted with its quotes doubled where it holds a comma or a quote.</summary>
         private static string Csv(string aValue)
         {
-            return (aValue ?? "").Contains(",") || (aValue ?? "").Contains("\"") ? "\"" + aValue.Replace("\"", "\"\"") + "\"" : aValue ?? "";
+            string vValue = aValue ?? "";
+            return vValue.Contains(",") || vValue.Contains("\"") ? "\"" + vValue.Replace("\"", "\"\"") + "\"" : vValue;
         }
     }
 }
