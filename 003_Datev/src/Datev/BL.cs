@@ -620,7 +620,8 @@ namespace Datev
         }
 
         /// <summary>
-        /// Releases the adapter, helpers, table and lists, then stops script recording.
+        /// Revokes the ROT registration, releases the adapter, helpers, table and lists, then stops
+        /// script recording.
         /// </summary>
         public void Dispose()
         {
@@ -636,6 +637,7 @@ namespace Datev
         {
             if (disposing)
             {
+                SetCOMSystem(ComToggleState.Disconnected);
                 if (objAdapter != null)
                 {
                     objAdapter.Dispose();

@@ -174,11 +174,11 @@ namespace Datev
 		{
 			get
 			{
-				return m_Begin.ToString("dd.MM.yyyy HH:mm:ss");
+				return m_Begin.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 			}
 			set
 			{
-				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out m_Begin))
+				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out m_Begin))
 				{
 					throw new ArgumentOutOfRangeException();
 				}
@@ -350,12 +350,12 @@ namespace Datev
 					return strBegin;
 				}
 				else
-					return m_End.ToString("dd.MM.yyyy HH:mm:ss");
+					return m_End.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 			}
 
 			set
 			{
-				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.None, out m_End))
+				if (!DateTime.TryParseExact(value, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out m_End))
 				{
 					throw new ArgumentOutOfRangeException();
 				}

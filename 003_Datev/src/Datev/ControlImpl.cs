@@ -109,7 +109,7 @@ namespace Datev
 			// Journal-Eintrag
 			m_bl.TableData.Add(callTableData);
 
-			CallData callData = new CallData();
+			CallData callData = m_bl.callData = new CallData();
 			callData.CallID = callTableData.CallID;
 			callData.AdressatenId = callTableData.AdressatenID;
 			callData.Adressatenname = callTableData.Adressatenname;

@@ -52,8 +52,6 @@ namespace Datev
                         output.WriteLine("Error: " + e.Message);
                     }
                 }
-                // The registration ends with the simulator, as it would with its process.
-                bl.SetCOMSystem(ComToggleState.Disconnected);
             }
         }
 
