@@ -18,7 +18,6 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using static CloudCTI.Datasource2.TDatasourceBase;
-using static SysaTor.TDatasourcePodio;
 
 namespace SysaTor
 {
@@ -306,7 +305,7 @@ namespace SysaTor
                                 vEmailAddress = field.values?.FirstOrDefault()?.value?.ToString() ?? string.Empty;
                                 break;
 
-                            case "phone":;
+                            case "phone":
                                 // Every value of every phone field is kept with its own type, so
                                 // an item with two numbers gives two pairs and later two rows.
                                 if (field.values != null && field.values.Count > 0)
