@@ -332,7 +332,7 @@ namespace SysaTor
                     mContactsFound++;
                     // link fills PopUpUri, app_item_id fills ID and title fills DisplayName, each
                     // empty when absent.
-                    var vContactId = contact.link ?? string.Empty;
+                    var vPopUpUri = contact.link ?? string.Empty;
                     var vItemId = contact.app_item_id?.ToString() ?? string.Empty;
                     var vDisplayName = contact.title ?? string.Empty;
 
@@ -348,7 +348,7 @@ namespace SysaTor
                             vDisplayName,
                             vEmailAddress,
                             phone.Key,
-                            vContactId
+                            vPopUpUri
                         };
 
                         // Every value is trimmed before the row is stored.
@@ -524,16 +524,16 @@ namespace SysaTor
 
                 // The reply is read as a bare JSON array of apps; a null or empty list goes to
                 // LogErrorAndThrow.
-                var vAppContacts = JsonConvert.DeserializeObject<List<PodioGetAppsResponseApp>>(vJsonGetAppResult);
+                var vApps = JsonConvert.DeserializeObject<List<PodioGetAppsResponseApp>>(vJsonGetAppResult);
 
-                if (vAppContacts == null || vAppContacts.Count == 0)
+                if (vApps == null || vApps.Count == 0)
                 {
                     LogErrorAndThrow("No application found");
                 }
 
                 // Each data request lists the apps anew, so an earlier request's records go.
                 mApps.Clear();
-                foreach (var vApp in vAppContacts)
+                foreach (var vApp in vApps)
                 {
                     if (vApp == null || !vApp.app_id.HasValue || string.IsNullOrEmpty(vApp.url_label) )
                     {
