@@ -94,14 +94,14 @@ namespace BELMEVIODatasourceDolibarr
             return !(mThirdPartiesDone && mContactsDone && mUsersDone && mMembersDone);
         }
 
-        protected void ProcessEntity(string aEntityName, ref bool aEntityDone, ref int aEntitiesOffset, ref int aEntitiesFound,
+        protected void ProcessEntity(string aEntityName, ref bool aEntityDone, ref int aEntitiesPage, ref int aEntitiesFound,
             List<string[]> aList, int aRequestSize, int? Total)
         {
             try
             {
                 while (aList.Count < aRequestSize && !aEntityDone)
                 {
-                    AddDolibarrDatasourceRows(aList, aEntityName, ref aEntityDone, ref aEntitiesOffset, ref aEntitiesFound);
+                    AddDolibarrDatasourceRows(aList, aEntityName, ref aEntityDone, ref aEntitiesPage, ref aEntitiesFound);
                     FireProgressInfoEvent(TDatasourceStatusEnum.Loading, mThirdPartiesFound + mContactsFound + mUsersFound + mMembersFound, Total);
                 }
             }
