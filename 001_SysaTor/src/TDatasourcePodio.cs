@@ -18,7 +18,6 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using static CloudCTI.Datasource2.TDatasourceBase;
-using static SysaTor.TDatasourcePodio;
 
 namespace SysaTor
 {
@@ -306,7 +305,7 @@ namespace SysaTor
                                 vEmailAddress = field.values?.FirstOrDefault()?.value?.ToString() ?? string.Empty;
                                 break;
 
-                            case "phone":;
+                            case "phone":
                                 // Every value of every phone field is kept with its own type, so
                                 // an item with two numbers gives two pairs and later two rows.
                                 if (field.values != null && field.values.Count > 0)
@@ -333,7 +332,7 @@ namespace SysaTor
                     mContactsFound++;
                     // link fills PopUpUri, app_item_id fills ID and title fills DisplayName, each
                     // empty when absent.
-                    var vContactId = contact.link ?? string.Empty;
+                    var vPopUpUri = contact.link ?? string.Empty;
                     var vItemId = contact.app_item_id?.ToString() ?? string.Empty;
                     var vDisplayName = contact.title ?? string.Empty;
 
@@ -349,7 +348,7 @@ namespace SysaTor
                             vDisplayName,
                             vEmailAddress,
                             phone.Key,
-                            vContactId
+                            vPopUpUri
                         };
 
                         // Every value is trimmed before the row is stored.
@@ -525,16 +524,16 @@ namespace SysaTor
 
                 // The reply is read as a bare JSON array of apps; a null or empty list goes to
                 // LogErrorAndThrow.
-                var vAppContacts = JsonConvert.DeserializeObject<List<PodioGetAppsResponseApp>>(vJsonGetAppResult);
+                var vApps = JsonConvert.DeserializeObject<List<PodioGetAppsResponseApp>>(vJsonGetAppResult);
 
-                if (vAppContacts == null || vAppContacts.Count == 0)
+                if (vApps == null || vApps.Count == 0)
                 {
                     LogErrorAndThrow("No application found");
                 }
 
                 // Each data request lists the apps anew, so an earlier request's records go.
                 mApps.Clear();
-                foreach (var vApp in vAppContacts)
+                foreach (var vApp in vApps)
                 {
                     if (vApp == null || !vApp.app_id.HasValue || string.IsNullOrEmpty(vApp.url_label) )
                     {
