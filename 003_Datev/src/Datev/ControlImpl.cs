@@ -59,51 +59,51 @@ namespace Datev
 			string callID = objCallData.CallID;
 
 			// Alle Journal-Einträge, die die CallID beinhalten und absence sind
-			IEnumerable<CallTableData> callTableList = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSAbsence) select i;
-			IEnumerable<CallTableData> callTableList2 = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSConnected) select i;
-			IEnumerable<CallTableData> callTableList3 = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSFinished) select i;
-			IEnumerable<CallTableData> callTableList4 = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSOffered) select i;
-			CallTableData callTableData2;
-			if (callTableList.Any()) // vorhanden?
+			IEnumerable<CallTableData> absenceRows = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSAbsence) select i;
+			IEnumerable<CallTableData> connectedRows = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSConnected) select i;
+			IEnumerable<CallTableData> finishedRows = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSFinished) select i;
+			IEnumerable<CallTableData> offeredRows = from i in m_bl.TableData where (i.CallID == callID) where (i.CallState == ENUM_CALLSTATE.eCSOffered) select i;
+			CallTableData lastCallRow;
+			if (absenceRows.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
-				callTableData2 = callTableList.Last();
-				callTableData.End = callTableData2.End;
+				lastCallRow = absenceRows.Last();
+				callTableData.End = lastCallRow.End;
 			}
-			else if (callTableList3.Any()) // vorhanden?
+			else if (finishedRows.Any()) // vorhanden?
 			{
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
-				callTableData2 = callTableList3.Last();
-				callTableData.End = callTableData2.End;
+				lastCallRow = finishedRows.Last();
+				callTableData.End = lastCallRow.End;
 			}
-			else if (callTableList2.Any()) // vorhanden?
+			else if (connectedRows.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in "verbunden will aufgelegt werden"
 				callTableData.CallState = ENUM_CALLSTATE.eCSFinished;
-				callTableData2 = callTableList2.Last();
+				lastCallRow = connectedRows.Last();
 				callTableData.End = DateTime.Now;
 			}
-			else if (callTableList4.Any()) // vorhanden?
+			else if (offeredRows.Any()) // vorhanden?
 			{ // ein vorhandener Anruf in rufend will aufgelegt werden
 				callTableData.CallState = ENUM_CALLSTATE.eCSAbsence;
-				callTableData2 = callTableList4.Last();
+				lastCallRow = offeredRows.Last();
 				callTableData.End = DateTime.Now;
 			}
 			else
 			{
-				callTableData2 = null;
+				lastCallRow = null;
 			}
 			callTableData.Action = ActionType.Drop;
 			callTableData.CallID = callID;
-			if (callTableData2 != null)
+			if (lastCallRow != null)
 			{
-				callTableData.AdressatenID = callTableData2.AdressatenID;
-				callTableData.Adressatenname = callTableData2.Adressatenname;
-				callTableData.Begin = callTableData2.Begin;
-				callTableData.CalledNumber = callTableData2.CalledNumber;
-				callTableData.DataSource = callTableData2.DataSource;
-				callTableData.Direction = callTableData2.Direction;
-				callTableData.Note = callTableData2.Note;
-				callTableData.SyncID = callTableData2.SyncID;
+				callTableData.AdressatenID = lastCallRow.AdressatenID;
+				callTableData.Adressatenname = lastCallRow.Adressatenname;
+				callTableData.Begin = lastCallRow.Begin;
+				callTableData.CalledNumber = lastCallRow.CalledNumber;
+				callTableData.DataSource = lastCallRow.DataSource;
+				callTableData.Direction = lastCallRow.Direction;
+				callTableData.Note = lastCallRow.Note;
+				callTableData.SyncID = lastCallRow.SyncID;
 			}
 
 			// Journal-Eintrag
