@@ -30,21 +30,21 @@ namespace Datev
         /// </summary>
         internal void NewCall(CallData objCallData, bool bDisplay)
         {
-            UInt32 uiRegID = 0;
+            UInt32 uiReserved = 0;
             object objUnknown = null;
 
             // The lookup runs on every call, so nothing is cached between events.
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiRegID, out objUnknown);
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiReserved, out objUnknown);
             if (objUnknown != null)
             {
                 try
                 {
                     // An object lacking this interface yields null here, and the event is dropped
                     // without a row.
-                    IDatevCtiNotification objISimDlg = objUnknown as IDatevCtiNotification;
-                    if (objISimDlg != null)
+                    IDatevCtiNotification objNotification = objUnknown as IDatevCtiNotification;
+                    if (objNotification != null)
                     {
-                        objISimDlg.NewCall(objCallData);
+                        objNotification.NewCall(objCallData);
 
                         if (objCallData != null)
                         {
@@ -77,19 +77,19 @@ namespace Datev
         /// </summary>
         internal void NewJournal(CallData objCallData, bool bDisplay)
         {
-            UInt32 uiRegID = 0;
+            UInt32 uiReserved = 0;
             object objUnknown = null;
 
             // Only the delivery and recording steps sit inside the try.
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiRegID, out objUnknown);
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiReserved, out objUnknown);
             if (objUnknown != null)
             {
                 try
                 {
-                    IDatevCtiNotification objISimDlg = objUnknown as IDatevCtiNotification;
-                    if (objISimDlg != null)
+                    IDatevCtiNotification objNotification = objUnknown as IDatevCtiNotification;
+                    if (objNotification != null)
                     {
-                        objISimDlg.NewJournal(objCallData);
+                        objNotification.NewJournal(objCallData);
                         m_bl.AddToTableData(ActionType.NewJournal, (CallData)objCallData);
                     }
                 }
@@ -108,18 +108,18 @@ namespace Datev
         /// </summary>
         internal void CallStateChanged(CallData objCallData, bool bDisplay)
         {
-            UInt32 uiRegID = 0;
+            UInt32 uiReserved = 0;
             object objUnknown = null;
 
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiRegID, out objUnknown);
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiReserved, out objUnknown);
             if (objUnknown != null)
             {
                 try
                 {
-                    IDatevCtiNotification objISimDlg = objUnknown as IDatevCtiNotification;
-                    if (objISimDlg != null)
+                    IDatevCtiNotification objNotification = objUnknown as IDatevCtiNotification;
+                    if (objNotification != null)
                     {
-                        objISimDlg.CallStateChanged(objCallData);
+                        objNotification.CallStateChanged(objCallData);
                         m_bl.AddToTableData(ActionType.CallStateChanged, (CallData)objCallData);
                     }
                 }
@@ -138,18 +138,18 @@ namespace Datev
         /// </summary>
         internal void CallAdressatChanged(CallData objCallData, bool bDisplay)
         {
-            UInt32 uiRegID = 0;
+            UInt32 uiReserved = 0;
             object objUnknown = null;
 
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiRegID, out objUnknown);
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref uiReserved, out objUnknown);
             if (objUnknown != null)
             {
                 try
                 {
-                    IDatevCtiNotification objISimDlg = objUnknown as IDatevCtiNotification;
-                    if (objISimDlg != null)
+                    IDatevCtiNotification objNotification = objUnknown as IDatevCtiNotification;
+                    if (objNotification != null)
                     {
-                        objISimDlg.CallAdressatChanged(objCallData);
+                        objNotification.CallAdressatChanged(objCallData);
                         m_bl.AddToTableData(ActionType.CallAdressatChanged, (CallData)objCallData);
                     }
                 }
