@@ -48,8 +48,7 @@ namespace Datev
 
                         if (objCallData != null)
                         {
-                            // The cast picks the CallData overload of AddToTableData.
-                            m_bl.AddToTableData(ActionType.NewCall, (CallData)objCallData);
+                            m_bl.AddToTableData(ActionType.NewCall, objCallData);
                         }
                     }
                 }
@@ -57,7 +56,7 @@ namespace Datev
                 {
                     if (objCallData != null)
                     {
-                        m_bl.AddToTableData(ActionType.NewCall, (CallData)objCallData);
+                        m_bl.AddToTableData(ActionType.NewCall, objCallData);
                     }
                     if (m_bl.m_bEnableTrace)
                         m_bl.SaveErrorMessage(e);
@@ -90,7 +89,7 @@ namespace Datev
                     if (objNotification != null)
                     {
                         objNotification.NewJournal(objCallData);
-                        m_bl.AddToTableData(ActionType.NewJournal, (CallData)objCallData);
+                        m_bl.AddToTableData(ActionType.NewJournal, objCallData);
                     }
                 }
                 catch (Exception)
@@ -120,7 +119,7 @@ namespace Datev
                     if (objNotification != null)
                     {
                         objNotification.CallStateChanged(objCallData);
-                        m_bl.AddToTableData(ActionType.CallStateChanged, (CallData)objCallData);
+                        m_bl.AddToTableData(ActionType.CallStateChanged, objCallData);
                     }
                 }
                 catch (Exception)
@@ -150,7 +149,7 @@ namespace Datev
                     if (objNotification != null)
                     {
                         objNotification.CallAdressatChanged(objCallData);
-                        m_bl.AddToTableData(ActionType.CallAdressatChanged, (CallData)objCallData);
+                        m_bl.AddToTableData(ActionType.CallAdressatChanged, objCallData);
                     }
                 }
                 catch (Exception)
