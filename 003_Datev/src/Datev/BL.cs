@@ -341,8 +341,7 @@ namespace Datev
             // GetType().GUID reads the Guid attribute, so this is the same value as ClsIDBuddy.
             uidAdapter = objAdapter.GetType().GUID;
 
-            uint regIDCpnt = 0;
-            uint uiResult = ROT.RegisterActiveObject(objAdapter, ref uidAdapter, regIDCpnt, out regIDAdapter);
+            uint uiResult = ROT.RegisterActiveObject(objAdapter, ref uidAdapter, 0, out regIDAdapter);
 
             comToggleState = ComToggleState.Connected;
 
@@ -366,8 +365,7 @@ namespace Datev
         /// </summary>
         public uint ActivateTEL003()
         {
-            uint regIDCpnt = 0;
-            uint uiResult = ROT.RegisterActiveObject(TEL003Adapter, ref ClsIDBuddy, regIDCpnt, out regIDAdapter);
+            uint uiResult = ROT.RegisterActiveObject(TEL003Adapter, ref ClsIDBuddy, 0, out regIDAdapter);
 
             comToggleState = ComToggleState.TEL003;
 
@@ -519,8 +517,7 @@ namespace Datev
                 writer.WriteLine("Action;CallID;CalledNumber;AdressatenID;AdressatenName;Begin;End;Direction;CallState;Note;SyncID;DataSource");
                 foreach (CallTableData CallTableData in TableData)
                 {
-                    string msg = CallTableData.CSVExport();
-                    writer.WriteLine(msg);
+                    writer.WriteLine(CallTableData.CSVExport());
                 }
             }
             catch

@@ -29,20 +29,17 @@ namespace Datev
         {
             // The as cast yields null when the argument does not implement IDatevCtiData, and that
             // null is passed on.
-            IDatevCtiData tempData = pCallData as IDatevCtiData;
-            m_bl.OnDial(tempData);
+            m_bl.OnDial(pCallData as IDatevCtiData);
         }
 
         public void Drop(object pCallData)
         {
-            IDatevCtiData tempData = pCallData as IDatevCtiData;
-            m_bl.OnDrop(tempData);
+            m_bl.OnDrop(pCallData as IDatevCtiData);
         }
 
         public void GetCallData(object pCallData)
         {
-            IDatevCtiData tempData = pCallData as IDatevCtiData;
-            m_bl.OnGetCallData(tempData);
+            m_bl.OnGetCallData(pCallData as IDatevCtiData);
         }
 
         public void Dispose()

@@ -23,8 +23,7 @@ namespace Datev
 		{
 			try
 			{
-				Guid callID = Guid.NewGuid();
-				objCallData.CallID = callID.ToString();
+				objCallData.CallID = Guid.NewGuid().ToString();
 				objCallData.CallState = ENUM_CALLSTATE.eCSOffered;
 				objCallData.Direction = ENUM_DIRECTION.eDirOutgoing;
 				m_bl.dataSource = objCallData.DataSource;
