@@ -71,12 +71,12 @@ namespace Datev
                     XNamespace ns = xDoc.Name.Namespace;
                     // Entries without a non-empty ID attribute are skipped; the attribute is read
                     // without a namespace while elements use ns.
-                    IEnumerable<XElement> WhereQuery = (from el in xDoc.Descendants(ns + elementName)
+                    IEnumerable<XElement> kontaktDetails = (from el in xDoc.Descendants(ns + elementName)
                                                         where !string.IsNullOrEmpty((string)el.Attribute("ID"))
                                                         select el);
 
                     CtiListItem objAdressatenListItem;
-                    foreach (XElement el in WhereQuery)
+                    foreach (XElement el in kontaktDetails)
                     {
                         XElement kontakt = el.Element(ns + "Kontakt");
                         // Entries lacking a Kontakt child are skipped silently rather than failing
@@ -94,8 +94,8 @@ namespace Datev
 
                         // Phone numbers are read only when a Kommunikationen element exists;
                         // otherwise the item keeps an empty list.
-                        XElement tempElement = kontakt.Element(ns + "Kommunikationen");
-                        if (tempElement != null) objAdressatenListItem.ReadKommunikationen(tempElement);
+                        XElement kommunikationen = kontakt.Element(ns + "Kommunikationen");
+                        if (kommunikationen != null) objAdressatenListItem.ReadKommunikationen(kommunikationen);
 
                         this.Add(objAdressatenListItem);
                     }

@@ -515,9 +515,9 @@ namespace Datev
                 writer = File.CreateText(filePath);
                 // The header is skipped on import, so only the data lines carry meaning.
                 writer.WriteLine("Action;CallID;CalledNumber;AdressatenID;AdressatenName;Begin;End;Direction;CallState;Note;SyncID;DataSource");
-                foreach (CallTableData CallTableData in TableData)
+                foreach (CallTableData row in TableData)
                 {
-                    writer.WriteLine(CallTableData.CSVExport());
+                    writer.WriteLine(row.CSVExport());
                 }
             }
             catch
@@ -547,8 +547,8 @@ namespace Datev
                 if ((doc.Root != null) && doc.Root.HasElements)
                 {
                     ClearTableData();
-                    var WhereQuery = from el in doc.Root.Descendants("TableRow") select el;
-                    foreach (XElement el in WhereQuery)
+                    var tableRows = from el in doc.Root.Descendants("TableRow") select el;
+                    foreach (XElement el in tableRows)
                     {
                         CallTableData obj = new CallTableData();
                         obj.XMLImport(el);
@@ -590,10 +590,10 @@ namespace Datev
 
                         xmlWriter.WriteStartElement("DataTable");
 
-                        foreach (CallTableData CallTableData in TableData)
+                        foreach (CallTableData row in TableData)
                         {
                             XmlElement node = xmlDoc.CreateElement("TableRow");
-                            CallTableData.XMLExport(xmlDoc, node);
+                            row.XMLExport(xmlDoc, node);
                             root.AppendChild(node);
                             node.WriteTo(xmlWriter);
                         }

@@ -28,7 +28,7 @@ namespace Datev
         internal void OnGetCallData(IDatevCtiData objCallData)
         {
             string CallID = objCallData.CallID;
-            var CallTableDataList = from CallTableData in m_bl.TableData where (CallTableData.CallID == CallID) && (CallTableData.Action != ActionType.GetCallData) select CallTableData;
+            var CallTableDataList = from row in m_bl.TableData where (row.CallID == CallID) && (row.Action != ActionType.GetCallData) select row;
 
             if (CallTableDataList.Any())
             {

@@ -33,7 +33,7 @@ namespace Datev
 				{
 					CtiListItem instTelItem;
 
-					XElement instTelElement;
+					XElement kommunikationenElement;
 
 					XElement element = XElement.Load(response.CreateReader());
 					if (element == null)
@@ -43,9 +43,9 @@ namespace Datev
 					XNamespace space = element.Name.Namespace;
 
 					// Alle <TELEFONIE> ELemente finden, die ein ID-Attibut haben
-					IEnumerable<XElement> temp = from el in element.Descendants(space + elementNameInstTelefonie) where !string.IsNullOrEmpty((string)el.Attribute("ID")) select el;
+					IEnumerable<XElement> telefonieElements = from el in element.Descendants(space + elementNameInstTelefonie) where !string.IsNullOrEmpty((string)el.Attribute("ID")) select el;
 
-					foreach (XElement tel in temp)
+					foreach (XElement tel in telefonieElements)
 					{
 						instTelItem = new CtiListItem((string)tel.Attribute("ID"), (string)tel.Element(space + "Name"));
 
@@ -55,9 +55,9 @@ namespace Datev
 						}
 
 						//Alle Kommunikation-ELemente
-						instTelElement = tel.Element(space + "Kommunikationen");
-						if (instTelElement != null)
-							instTelItem.ReadKommunikationen(instTelElement);
+						kommunikationenElement = tel.Element(space + "Kommunikationen");
+						if (kommunikationenElement != null)
+							instTelItem.ReadKommunikationen(kommunikationenElement);
 
 						Add(instTelItem);
 					}
