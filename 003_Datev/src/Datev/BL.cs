@@ -341,8 +341,7 @@ namespace Datev
             // GetType().GUID reads the Guid attribute, so this is the same value as ClsIDBuddy.
             uidAdapter = objAdapter.GetType().GUID;
 
-            uint regIDCpnt = 0;
-            uint uiResult = ROT.RegisterActiveObject(objAdapter, ref uidAdapter, regIDCpnt, out regIDAdapter);
+            uint uiResult = ROT.RegisterActiveObject(objAdapter, ref uidAdapter, 0, out regIDAdapter);
 
             comToggleState = ComToggleState.Connected;
 
@@ -366,8 +365,7 @@ namespace Datev
         /// </summary>
         public uint ActivateTEL003()
         {
-            uint regIDCpnt = 0;
-            uint uiResult = ROT.RegisterActiveObject(TEL003Adapter, ref ClsIDBuddy, regIDCpnt, out regIDAdapter);
+            uint uiResult = ROT.RegisterActiveObject(TEL003Adapter, ref ClsIDBuddy, 0, out regIDAdapter);
 
             comToggleState = ComToggleState.TEL003;
 
@@ -517,10 +515,9 @@ namespace Datev
                 writer = File.CreateText(filePath);
                 // The header is skipped on import, so only the data lines carry meaning.
                 writer.WriteLine("Action;CallID;CalledNumber;AdressatenID;AdressatenName;Begin;End;Direction;CallState;Note;SyncID;DataSource");
-                foreach (CallTableData CallTableData in TableData)
+                foreach (CallTableData row in TableData)
                 {
-                    string msg = CallTableData.CSVExport();
-                    writer.WriteLine(msg);
+                    writer.WriteLine(row.CSVExport());
                 }
             }
             catch
@@ -550,8 +547,8 @@ namespace Datev
                 if ((doc.Root != null) && doc.Root.HasElements)
                 {
                     ClearTableData();
-                    var WhereQuery = from el in doc.Root.Descendants("TableRow") select el;
-                    foreach (XElement el in WhereQuery)
+                    var tableRows = from el in doc.Root.Descendants("TableRow") select el;
+                    foreach (XElement el in tableRows)
                     {
                         CallTableData obj = new CallTableData();
                         obj.XMLImport(el);
@@ -593,10 +590,10 @@ namespace Datev
 
                         xmlWriter.WriteStartElement("DataTable");
 
-                        foreach (CallTableData CallTableData in TableData)
+                        foreach (CallTableData row in TableData)
                         {
                             XmlElement node = xmlDoc.CreateElement("TableRow");
-                            CallTableData.XMLExport(xmlDoc, node);
+                            row.XMLExport(xmlDoc, node);
                             root.AppendChild(node);
                             node.WriteTo(xmlWriter);
                         }
