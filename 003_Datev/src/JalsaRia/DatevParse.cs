@@ -10,28 +10,25 @@ namespace JalsaRia
 	{
 		public static List<DatevContactBase> RetrieveContacts(XDocument aXmlDocument)
 		{
-			var list = aXmlDocument.Descendants(NamespaceContacts + "KontaktDetail").Where(d => d.Element(NamespaceContacts + "Kontakt") != null).Select(ParseContacts).ToList();
-			return list;
+			return aXmlDocument.Descendants(NamespaceContacts + "KontaktDetail").Where(d => d.Element(NamespaceContacts + "Kontakt") != null).Select(ParseContact).ToList();
 		}
 
 		public static List<DatevInstitution> RetrieveInstitutions(XDocument aXmlDocument)
 		{
-			var list = aXmlDocument.Descendants(NamespaceInstitutions + "TELEFONIE").Select(ParseInstitutions).ToList();
-			return list;
+			return aXmlDocument.Descendants(NamespaceInstitutions + "TELEFONIE").Select(ParseInstitution).ToList();
 		}
 
-		private static DatevContactBase ParseContacts(XElement detail)
+		private static DatevContactBase ParseContact(XElement detail)
 		{
 			var contact = detail.Element(NamespaceContacts + "Kontakt");
 			var type = GetInt(contact, NamespaceContacts, "Typ");
 			DatevContactBase target;
 			if (type == (int)ContactType.Person)
 			{
-				var person = new Person
+				target = new Person
 				{
 					BirthDate = ParseDate(GetString(contact, NamespaceContacts, "Geburtsdatum"))
 				};
-				target = person;
 			}
 			else if (type == (int)ContactType.Company)
 			{
@@ -142,7 +139,7 @@ namespace JalsaRia
 			return target;
 		}
 
-		private static DatevInstitution ParseInstitutions(XElement detail)
+		private static DatevInstitution ParseInstitution(XElement detail)
 		{
 			var institution = new DatevInstitution
 			{
@@ -336,9 +333,8 @@ namespace JalsaRia
 
 		private static int GetInt(XElement parent, XNamespace nameSpace, string localName)
 		{
-			var s = GetString(parent, nameSpace, localName);
 			int result;
-			if (!int.TryParse(s, out result))
+			if (!int.TryParse(GetString(parent, nameSpace, localName), out result))
 			{
 				return 0;
 			}
