@@ -29,8 +29,8 @@ namespace JalsaRia
                     {
                         if (kontaktDetailResponse != null && kontaktDetailResponse.HasData)
                         {
-                            System.Xml.Linq.XDocument kontaktDetailStream = System.Xml.Linq.XDocument.Load(kontaktDetailResponse.CreateReader());
-                            IReadOnlyCollection<DatevContactBase> contacts = DatevParse.RetrieveContacts(kontaktDetailStream);
+                            System.Xml.Linq.XDocument kontaktDetailDocument = System.Xml.Linq.XDocument.Load(kontaktDetailResponse.CreateReader());
+                            IReadOnlyCollection<DatevContactBase> contacts = DatevParse.RetrieveContacts(kontaktDetailDocument);
 
                             foreach (DatevContactBase contact in contacts)
                             {
@@ -173,8 +173,8 @@ namespace JalsaRia
                     {
                         if (institutionsResponse != null && institutionsResponse.HasData)
                         {
-                            System.Xml.Linq.XDocument institutionsStream = System.Xml.Linq.XDocument.Load(institutionsResponse.CreateReader());
-                            IReadOnlyCollection<DatevInstitution> institutions = DatevParse.RetrieveInstitutions(institutionsStream);
+                            System.Xml.Linq.XDocument institutionsDocument = System.Xml.Linq.XDocument.Load(institutionsResponse.CreateReader());
+                            IReadOnlyCollection<DatevInstitution> institutions = DatevParse.RetrieveInstitutions(institutionsDocument);
 
                             foreach (DatevInstitution institution in institutions)
                             {
