@@ -63,8 +63,7 @@ public class ContactDetailRaw
         e.ShortName = Kontakt.Kurzname;
         e.LongName = Kontakt.Langname;
         e.AliasName = Kontakt.Aliasname;
-        var anschriften = (Kontakt.Anschriften ?? new List<AnschriftRaw>());
-        foreach (var a in anschriften)
+        foreach (var a in Kontakt.Anschriften ?? new List<AnschriftRaw>())
         {
             var addr = new Address(a.PLZ ?? string.Empty, a.Ort ?? string.Empty, a.StrassePostfach ?? string.Empty, a.Nation ?? string.Empty);
             if (a.Adressart == "PF")
@@ -85,8 +84,7 @@ public class ContactDetailRaw
         var faxes = new List<FaxEntry>();
         var webs = new List<WebsiteEntry>();
         var others = new List<OtherEntry>();
-        var kommunikationen = (Kontakt.Kommunikationen != null ? Kontakt.Kommunikationen : new List<KommunikationRaw>());
-        foreach (var k in kommunikationen)
+        foreach (var k in Kontakt.Kommunikationen != null ? Kontakt.Kommunikationen : new List<KommunikationRaw>())
         {
             var num = (k.Nummer != null ? k.Nummer : string.Empty);
             var norm = (k.NormierteNummer != null ? k.NormierteNummer : string.Empty);
