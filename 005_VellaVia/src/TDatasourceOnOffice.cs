@@ -345,11 +345,11 @@ namespace VellaVia
 
         protected string CreateOnOfficeHmac(string aMessage)
         {
-            byte[] mycheckkey = Encoding.UTF8.GetBytes(mSettings.Secret);
-            byte[] mystringbytes = Encoding.UTF8.GetBytes(aMessage);
-            using (HMACSHA256 hmac = new HMACSHA256(mycheckkey))
+            byte[] keyBytes = Encoding.UTF8.GetBytes(mSettings.Secret);
+            byte[] messageBytes = Encoding.UTF8.GetBytes(aMessage);
+            using (HMACSHA256 hmac = new HMACSHA256(keyBytes))
             {
-                byte[] hashValue = hmac.ComputeHash(mystringbytes);
+                byte[] hashValue = hmac.ComputeHash(messageBytes);
                 string actual = Convert.ToBase64String(hashValue);
                 return actual;
             }
