@@ -350,8 +350,7 @@ namespace VellaVia
             using (HMACSHA256 hmac = new HMACSHA256(keyBytes))
             {
                 byte[] hashValue = hmac.ComputeHash(messageBytes);
-                string actual = Convert.ToBase64String(hashValue);
-                return actual;
+                return Convert.ToBase64String(hashValue);
             }
         }
 
