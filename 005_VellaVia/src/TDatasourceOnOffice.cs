@@ -79,7 +79,7 @@ namespace VellaVia
             string message = timestamp + mSettings.ApiToken + cGetAddressesResourceType + cGetAddressesActionId;
             string hmac = CreateOnOfficeHmac(message);
 
-            PostOnOfficeAddressesBodyRequestActions actions = new PostOnOfficeAddressesBodyRequestActions()
+            PostOnOfficeAddressesBodyRequestActions action = new PostOnOfficeAddressesBodyRequestActions()
             {
                 actionid = cGetAddressesActionId,
                 hmac = hmac,
@@ -95,7 +95,7 @@ namespace VellaVia
             {
                 actions = new List<PostOnOfficeAddressesBodyRequestActions>
 				{
-					actions
+					action
 				}
             };
 
@@ -253,7 +253,7 @@ namespace VellaVia
                     type = cGetDeepLinksResourceId
                 };
 
-                PostOnOfficeDeepLinkBodyRequestAction actions = new PostOnOfficeDeepLinkBodyRequestAction()
+                PostOnOfficeDeepLinkBodyRequestAction action = new PostOnOfficeDeepLinkBodyRequestAction()
                 {
                     actionid = cGetDeepLinksActionId,
                     hmac = hmac,
@@ -265,7 +265,7 @@ namespace VellaVia
                     timestamp = timestamp
                 };
 
-                deepLinkActions.Add(actions);
+                deepLinkActions.Add(action);
             }
 
             PostOnOfficeDeepLinkBodyRequest request = new PostOnOfficeDeepLinkBodyRequest
