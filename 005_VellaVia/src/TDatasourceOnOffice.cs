@@ -138,9 +138,9 @@ namespace VellaVia
                 return;    // no more data to query, nothing more to do
             }
 
-            var results = onOfficeResponse.response.results[0];
-            if (results?.data == null || results.data.records == null
-                || results.data.records.Count == 0)
+            var result = onOfficeResponse.response.results[0];
+            if (result?.data == null || result.data.records == null
+                || result.data.records.Count == 0)
             {
                 mAddressesDone = true;
                 return;    // no more data to query, nothing more to do
@@ -148,7 +148,7 @@ namespace VellaVia
 
             // process addresses
             var addresses = new Dictionary<string, OnOfficeAddress>();
-            foreach (var record in results.data.records)
+            foreach (var record in result.data.records)
             {
                 if (record?.elements == null || !record.elements.id.HasValue)
                 {
@@ -216,7 +216,7 @@ namespace VellaVia
             }
 
             // check if no more results
-            if (results.data.records.Count < cPageSize)
+            if (result.data.records.Count < cPageSize)
             {
                 mAddressesDone = true;
                 return;    // no more data to query, nothing more to do
@@ -303,21 +303,21 @@ namespace VellaVia
                 throw new Exception(deepLinkResponse.status.message);
             }
 
-            foreach (var results in deepLinkResponse.response.results)
+            foreach (var result in deepLinkResponse.response.results)
             {
-                if (results?.data?.records == null || results.data.records.Count == 0)
+                if (result?.data?.records == null || result.data.records.Count == 0)
                 {
                     continue;    // no more data to query, nothing more to do
                 }
 
-                var result = results.data.records[0];
-                if (result?.id.HasValue != true || result.elements == null || string.IsNullOrWhiteSpace(result.elements.url))
+                var record = result.data.records[0];
+                if (record?.id.HasValue != true || record.elements == null || string.IsNullOrWhiteSpace(record.elements.url))
                 {
                     continue;
                 }
 
-                if (aAddresses.TryGetValue(result.id.Value.ToString(), out var address))
-                    address.PopUpUrl = result.elements.url;
+                if (aAddresses.TryGetValue(record.id.Value.ToString(), out var address))
+                    address.PopUpUrl = record.elements.url;
             }
         }
 
