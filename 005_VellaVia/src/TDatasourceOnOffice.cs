@@ -79,7 +79,7 @@ namespace VellaVia
             string message = timestamp + mSettings.ApiToken + cGetAddressesResourceType + cGetAddressesActionId;
             string hmac = CreateOnOfficeHmac(message);
 
-            PostOnOfficeAddressesBodyRequestActions actions = new PostOnOfficeAddressesBodyRequestActions()
+            PostOnOfficeAddressesBodyRequestActions action = new PostOnOfficeAddressesBodyRequestActions()
             {
                 actionid = cGetAddressesActionId,
                 hmac = hmac,
@@ -95,7 +95,7 @@ namespace VellaVia
             {
                 actions = new List<PostOnOfficeAddressesBodyRequestActions>
 				{
-					actions
+					action
 				}
             };
 
@@ -138,9 +138,9 @@ namespace VellaVia
                 return;    // no more data to query, nothing more to do
             }
 
-            var results = onOfficeResponse.response.results[0];
-            if (results?.data == null || results.data.records == null
-                || results.data.records.Count == 0)
+            var result = onOfficeResponse.response.results[0];
+            if (result?.data == null || result.data.records == null
+                || result.data.records.Count == 0)
             {
                 mAddressesDone = true;
                 return;    // no more data to query, nothing more to do
@@ -148,7 +148,7 @@ namespace VellaVia
 
             // process addresses
             var addresses = new Dictionary<string, OnOfficeAddress>();
-            foreach (var record in results.data.records)
+            foreach (var record in result.data.records)
             {
                 if (record?.elements == null || !record.elements.id.HasValue)
                 {
@@ -216,7 +216,7 @@ namespace VellaVia
             }
 
             // check if no more results
-            if (results.data.records.Count < cPageSize)
+            if (result.data.records.Count < cPageSize)
             {
                 mAddressesDone = true;
                 return;    // no more data to query, nothing more to do
@@ -253,7 +253,7 @@ namespace VellaVia
                     type = cGetDeepLinksResourceId
                 };
 
-                PostOnOfficeDeepLinkBodyRequestAction actions = new PostOnOfficeDeepLinkBodyRequestAction()
+                PostOnOfficeDeepLinkBodyRequestAction action = new PostOnOfficeDeepLinkBodyRequestAction()
                 {
                     actionid = cGetDeepLinksActionId,
                     hmac = hmac,
@@ -265,7 +265,7 @@ namespace VellaVia
                     timestamp = timestamp
                 };
 
-                deepLinkActions.Add(actions);
+                deepLinkActions.Add(action);
             }
 
             PostOnOfficeDeepLinkBodyRequest request = new PostOnOfficeDeepLinkBodyRequest
@@ -303,21 +303,21 @@ namespace VellaVia
                 throw new Exception(deepLinkResponse.status.message);
             }
 
-            foreach (var results in deepLinkResponse.response.results)
+            foreach (var result in deepLinkResponse.response.results)
             {
-                if (results?.data?.records == null || results.data.records.Count == 0)
+                if (result?.data?.records == null || result.data.records.Count == 0)
                 {
                     continue;    // no more data to query, nothing more to do
                 }
 
-                var result = results.data.records[0];
-                if (result?.id.HasValue != true || result.elements == null || string.IsNullOrWhiteSpace(result.elements.url))
+                var record = result.data.records[0];
+                if (record?.id.HasValue != true || record.elements == null || string.IsNullOrWhiteSpace(record.elements.url))
                 {
                     continue;
                 }
 
-                if (aAddresses.TryGetValue(result.id.Value.ToString(), out var address))
-                    address.PopUpUrl = result.elements.url;
+                if (aAddresses.TryGetValue(record.id.Value.ToString(), out var address))
+                    address.PopUpUrl = record.elements.url;
             }
         }
 
@@ -345,13 +345,12 @@ namespace VellaVia
 
         protected string CreateOnOfficeHmac(string aMessage)
         {
-            byte[] mycheckkey = Encoding.UTF8.GetBytes(mSettings.Secret);
-            byte[] mystringbytes = Encoding.UTF8.GetBytes(aMessage);
-            using (HMACSHA256 hmac = new HMACSHA256(mycheckkey))
+            byte[] keyBytes = Encoding.UTF8.GetBytes(mSettings.Secret);
+            byte[] messageBytes = Encoding.UTF8.GetBytes(aMessage);
+            using (HMACSHA256 hmac = new HMACSHA256(keyBytes))
             {
-                byte[] hashValue = hmac.ComputeHash(mystringbytes);
-                string actual = Convert.ToBase64String(hashValue);
-                return actual;
+                byte[] hashValue = hmac.ComputeHash(messageBytes);
+                return Convert.ToBase64String(hashValue);
             }
         }
 
