@@ -252,13 +252,13 @@ namespace BELMEVIODatasourceZendesk
 
       if (!string.IsNullOrEmpty(mSettings.ApiKey))
       {
-        string mCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}/token:{1}", mSettings.UserName, mSettings.ApiKey)));
-        lHttpWebRequest.Headers.Add("Authorization", "Basic " + mCredentials);
+        string lCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}/token:{1}", mSettings.UserName, mSettings.ApiKey)));
+        lHttpWebRequest.Headers.Add("Authorization", "Basic " + lCredentials);
       }
       else
       {
-        string mCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", mSettings.UserName, mSettings.Password)));
-        lHttpWebRequest.Headers.Add("Authorization", "Basic " + mCredentials);
+        string lCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", mSettings.UserName, mSettings.Password)));
+        lHttpWebRequest.Headers.Add("Authorization", "Basic " + lCredentials);
       }
 
       try
