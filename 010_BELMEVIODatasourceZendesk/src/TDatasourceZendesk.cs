@@ -100,8 +100,8 @@ namespace BELMEVIODatasourceZendesk
       HttpWebResponse lHttpWebResponse = ZendeskHttpGet(mNextUsersUrl);
       using (StreamReader lStreamReader = new StreamReader(lHttpWebResponse.GetResponseStream()))
       {
-        string lTextReader = lStreamReader.ReadToEnd();
-        JObject lUserResult = JObject.Parse(lTextReader);
+        string lResponseText = lStreamReader.ReadToEnd();
+        JObject lUserResult = JObject.Parse(lResponseText);
         JArray lJsonUsers = (JArray)lUserResult["users"];
         int lCount = lJsonUsers.Count;
         foreach (JToken lJsonUser in lJsonUsers)
@@ -168,8 +168,8 @@ namespace BELMEVIODatasourceZendesk
       HttpWebResponse lHttpWebResponse = ZendeskHttpGet(mNextOrganizationsUrl);
       using (StreamReader lStreamReader = new StreamReader(lHttpWebResponse.GetResponseStream()))
       {
-        string lTextReader = lStreamReader.ReadToEnd();
-        JObject lOrganizationResult = JObject.Parse(lTextReader);
+        string lResponseText = lStreamReader.ReadToEnd();
+        JObject lOrganizationResult = JObject.Parse(lResponseText);
         JArray lJsonOrganizations = (JArray)lOrganizationResult["organizations"];
         foreach (JToken lJsonOrganization in lJsonOrganizations)
         {
