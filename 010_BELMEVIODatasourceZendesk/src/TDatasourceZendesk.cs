@@ -103,7 +103,6 @@ namespace BELMEVIODatasourceZendesk
         string lResponseText = lStreamReader.ReadToEnd();
         JObject lUserResult = JObject.Parse(lResponseText);
         JArray lJsonUsers = (JArray)lUserResult["users"];
-        int lCount = lJsonUsers.Count;
         foreach (JToken lJsonUser in lJsonUsers)
         {
           JObject lUser = (JObject)lJsonUser;
@@ -195,7 +194,7 @@ namespace BELMEVIODatasourceZendesk
     {
       base.InitializeDatasource(aJsonDatasourceSettings, aFullImport);
 
-      mSettings = (TZendeskDatasourceSettings)Newtonsoft.Json.JsonConvert.DeserializeObject<TZendeskDatasourceSettings>(aJsonDatasourceSettings);
+      mSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<TZendeskDatasourceSettings>(aJsonDatasourceSettings);
       if (mSettings == null)
       {
         throw new ArgumentException("Invalid Zendesk settings.");
@@ -291,7 +290,7 @@ namespace BELMEVIODatasourceZendesk
             if (lHttpWebResponse.StatusCode == (HttpStatusCode)429)
             {
               FireLogEvent(TDatasourceLogLevelEnum.Information, "Zendesk url " + aUrl + " returned 429-TooManyRequests. Waiting 30 seconds.");
-              Thread.Sleep((30 * 1000) + 0);
+              Thread.Sleep(30 * 1000);
               return ZendeskHttpGet(aUrl, false, aRateLimitRepeat + 1);
             }
 
