@@ -141,14 +141,14 @@ namespace BELMEVIODatasourceGoHighLevel
 			// Page numbers start at 1 and advance only after a full page.
 			string lUrl = $"https://services.leadconnectorhq.com/contacts/?locationId={mLocationId}&limit={cPageSize}&page={mContactsPage}";
 
-			string lHtml;
-			HttpGet(lUrl, null, "application/json", lHttpHeaders, 30, out lHtml);
+			string lJsonString;
+			HttpGet(lUrl, null, "application/json", lHttpHeaders, 30, out lJsonString);
 
 			GoHighLevelGetContactsResponse lResponse = null;
 
 			try
 			{
-				lResponse = JsonConvert.DeserializeObject<GoHighLevelGetContactsResponse>(lHtml);
+				lResponse = JsonConvert.DeserializeObject<GoHighLevelGetContactsResponse>(lJsonString);
 			}
 			catch (Exception lEx)
 			{
