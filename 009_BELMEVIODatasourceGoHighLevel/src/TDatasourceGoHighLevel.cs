@@ -134,8 +134,8 @@ namespace BELMEVIODatasourceGoHighLevel
 			// Headers are rebuilt per page so each request carries the current mAccessToken.
 			Dictionary<string, string> lHttpHeaders = new Dictionary<string, string>
 			{
-				{ $"Authorization", $"Bearer {mAccessToken}" },
-				{ $"Version", $"2021-07-28" }
+				{ "Authorization", $"Bearer {mAccessToken}" },
+				{ "Version", "2021-07-28" }
 			};
 
 			// Page numbers start at 1 and advance only after a full page.
@@ -152,7 +152,7 @@ namespace BELMEVIODatasourceGoHighLevel
 			}
 			catch (Exception lEx)
 			{
-				LogErrorAndThrow($"Received an invalid response object, " + lEx);
+				LogErrorAndThrow("Received an invalid response object, " + lEx);
 			}
 
 			// This also stops paging when the total is an exact multiple of the page size: 200
