@@ -134,25 +134,25 @@ namespace BELMEVIODatasourceGoHighLevel
 			// Headers are rebuilt per page so each request carries the current mAccessToken.
 			Dictionary<string, string> lHttpHeaders = new Dictionary<string, string>
 			{
-				{ $"Authorization", $"Bearer {mAccessToken}" },
-				{ $"Version", $"2021-07-28" }
+				{ "Authorization", $"Bearer {mAccessToken}" },
+				{ "Version", "2021-07-28" }
 			};
 
 			// Page numbers start at 1 and advance only after a full page.
 			string lUrl = $"https://services.leadconnectorhq.com/contacts/?locationId={mLocationId}&limit={cPageSize}&page={mContactsPage}";
 
-			string lHtml;
-			HttpGet(lUrl, null, "application/json", lHttpHeaders, 30, out lHtml);
+			string lJsonString;
+			HttpGet(lUrl, null, "application/json", lHttpHeaders, 30, out lJsonString);
 
 			GoHighLevelGetContactsResponse lResponse = null;
 
 			try
 			{
-				lResponse = JsonConvert.DeserializeObject<GoHighLevelGetContactsResponse>(lHtml);
+				lResponse = JsonConvert.DeserializeObject<GoHighLevelGetContactsResponse>(lJsonString);
 			}
 			catch (Exception lEx)
 			{
-				LogErrorAndThrow($"Received an invalid response object, " + lEx);
+				LogErrorAndThrow("Received an invalid response object, " + lEx);
 			}
 
 			// This also stops paging when the total is an exact multiple of the page size: 200

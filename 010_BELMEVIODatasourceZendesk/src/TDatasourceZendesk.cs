@@ -100,10 +100,9 @@ namespace BELMEVIODatasourceZendesk
       HttpWebResponse lHttpWebResponse = ZendeskHttpGet(mNextUsersUrl);
       using (StreamReader lStreamReader = new StreamReader(lHttpWebResponse.GetResponseStream()))
       {
-        string lTextReader = lStreamReader.ReadToEnd();
-        JObject lUserResult = JObject.Parse(lTextReader);
+        string lResponseText = lStreamReader.ReadToEnd();
+        JObject lUserResult = JObject.Parse(lResponseText);
         JArray lJsonUsers = (JArray)lUserResult["users"];
-        int lCount = lJsonUsers.Count;
         foreach (JToken lJsonUser in lJsonUsers)
         {
           JObject lUser = (JObject)lJsonUser;
@@ -168,8 +167,8 @@ namespace BELMEVIODatasourceZendesk
       HttpWebResponse lHttpWebResponse = ZendeskHttpGet(mNextOrganizationsUrl);
       using (StreamReader lStreamReader = new StreamReader(lHttpWebResponse.GetResponseStream()))
       {
-        string lTextReader = lStreamReader.ReadToEnd();
-        JObject lOrganizationResult = JObject.Parse(lTextReader);
+        string lResponseText = lStreamReader.ReadToEnd();
+        JObject lOrganizationResult = JObject.Parse(lResponseText);
         JArray lJsonOrganizations = (JArray)lOrganizationResult["organizations"];
         foreach (JToken lJsonOrganization in lJsonOrganizations)
         {
@@ -195,7 +194,7 @@ namespace BELMEVIODatasourceZendesk
     {
       base.InitializeDatasource(aJsonDatasourceSettings, aFullImport);
 
-      mSettings = (TZendeskDatasourceSettings)Newtonsoft.Json.JsonConvert.DeserializeObject<TZendeskDatasourceSettings>(aJsonDatasourceSettings);
+      mSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<TZendeskDatasourceSettings>(aJsonDatasourceSettings);
       if (mSettings == null)
       {
         throw new ArgumentException("Invalid Zendesk settings.");
@@ -252,13 +251,13 @@ namespace BELMEVIODatasourceZendesk
 
       if (!string.IsNullOrEmpty(mSettings.ApiKey))
       {
-        string mCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}/token:{1}", mSettings.UserName, mSettings.ApiKey)));
-        lHttpWebRequest.Headers.Add("Authorization", "Basic " + mCredentials);
+        string lCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}/token:{1}", mSettings.UserName, mSettings.ApiKey)));
+        lHttpWebRequest.Headers.Add("Authorization", "Basic " + lCredentials);
       }
       else
       {
-        string mCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", mSettings.UserName, mSettings.Password)));
-        lHttpWebRequest.Headers.Add("Authorization", "Basic " + mCredentials);
+        string lCredentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", mSettings.UserName, mSettings.Password)));
+        lHttpWebRequest.Headers.Add("Authorization", "Basic " + lCredentials);
       }
 
       try
@@ -291,7 +290,7 @@ namespace BELMEVIODatasourceZendesk
             if (lHttpWebResponse.StatusCode == (HttpStatusCode)429)
             {
               FireLogEvent(TDatasourceLogLevelEnum.Information, "Zendesk url " + aUrl + " returned 429-TooManyRequests. Waiting 30 seconds.");
-              Thread.Sleep((30 * 1000) + 0);
+              Thread.Sleep(30 * 1000);
               return ZendeskHttpGet(aUrl, false, aRateLimitRepeat + 1);
             }
 
