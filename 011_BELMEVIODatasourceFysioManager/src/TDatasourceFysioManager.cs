@@ -29,7 +29,7 @@ namespace BELMEVIODatasourceFysioManager
             byte[] lAuth = Encoding.ASCII.GetBytes(mSettings.Username + ":" + mSettings.Password);
 
             lRequest.Headers["Authorization"] = "Bearer " + mAccessToken;
-            bool lAbort = true;
+            bool lHeaderLine = true;
             int lIndex = 0;
 
             try
@@ -47,7 +47,7 @@ namespace BELMEVIODatasourceFysioManager
 
                             if (!string.IsNullOrEmpty(lLineText))
                             {
-                                if (!lAbort)
+                                if (!lHeaderLine)
                                 {
                                     lIndex++;
 
@@ -109,7 +109,7 @@ namespace BELMEVIODatasourceFysioManager
                                 else
                                 {
                                     //Skip the first line since it's a description line
-                                    lAbort = false;
+                                    lHeaderLine = false;
                                 }
                             }
                         }
