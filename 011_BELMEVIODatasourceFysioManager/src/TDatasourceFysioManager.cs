@@ -26,7 +26,6 @@ namespace BELMEVIODatasourceFysioManager
 
             lRequest.Method = "GET";              //Request method
             lRequest.Timeout = 60000;
-            byte[] lAuth = Encoding.ASCII.GetBytes(mSettings.Username + ":" + mSettings.Password);
 
             lRequest.Headers["Authorization"] = "Bearer " + mAccessToken;
             bool lHeaderLine = true;
