@@ -26,10 +26,9 @@ namespace BELMEVIODatasourceFysioManager
 
             lRequest.Method = "GET";              //Request method
             lRequest.Timeout = 60000;
-            byte[] lAuth = Encoding.ASCII.GetBytes(mSettings.Username + ":" + mSettings.Password);
 
             lRequest.Headers["Authorization"] = "Bearer " + mAccessToken;
-            bool lAbort = true;
+            bool lHeaderLine = true;
             int lIndex = 0;
 
             try
@@ -47,7 +46,7 @@ namespace BELMEVIODatasourceFysioManager
 
                             if (!string.IsNullOrEmpty(lLineText))
                             {
-                                if (!lAbort)
+                                if (!lHeaderLine)
                                 {
                                     lIndex++;
 
@@ -109,7 +108,7 @@ namespace BELMEVIODatasourceFysioManager
                                 else
                                 {
                                     //Skip the first line since it's a description line
-                                    lAbort = false;
+                                    lHeaderLine = false;
                                 }
                             }
                         }
