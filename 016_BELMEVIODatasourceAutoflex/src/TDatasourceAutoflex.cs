@@ -484,28 +484,28 @@ namespace BELMEVIODatasourceAutoflex
 					string res;
 					HttpGet(url, null, "application/json", headers, 30, out res);
 
-					AutoflexGetVehiclesResponse types = null;
+					AutoflexGetVehiclesResponse vehicles = null;
 					try
 					{
-						types = JsonConvert.DeserializeObject<AutoflexGetVehiclesResponse>(res);
+						vehicles = JsonConvert.DeserializeObject<AutoflexGetVehiclesResponse>(res);
 					}
 					catch (JsonException ex)
 					{
 						LogErrorAndThrow("Received an invalid response object." + ex);
 					}
 
-					if (types?.data != null && types.data.Count > 0)
+					if (vehicles?.data != null && vehicles.data.Count > 0)
 					{
-						foreach (var type in types.data)
+						foreach (var vehicle in vehicles.data)
 						{
-							if (string.IsNullOrWhiteSpace(type?.vehicle_id) || string.IsNullOrWhiteSpace(type.formatted_license_plate))
+							if (string.IsNullOrWhiteSpace(vehicle?.vehicle_id) || string.IsNullOrWhiteSpace(vehicle.formatted_license_plate))
 							{
 								continue;
 							}
-							mVehicles[type.vehicle_id] = type.formatted_license_plate;
+							mVehicles[vehicle.vehicle_id] = vehicle.formatted_license_plate;
 						}
 
-						if (types.nextpage)
+						if (vehicles.nextpage)
 						{
 							page++;
 							hasMore = true;
@@ -660,10 +660,10 @@ namespace BELMEVIODatasourceAutoflex
 			{
 				HttpGet(url, null, "application/json", headers, 30, out string res);
 
-				AutoflexGetVehiclesResponse types;
+				AutoflexGetVehiclesResponse vehicles;
 				try
 				{
-					types = JsonConvert.DeserializeObject<AutoflexGetVehiclesResponse>(res);
+					vehicles = JsonConvert.DeserializeObject<AutoflexGetVehiclesResponse>(res);
 				}
 				catch (JsonException ex)
 				{
@@ -671,12 +671,12 @@ namespace BELMEVIODatasourceAutoflex
 					return string.Empty;
 				}
 
-				if (types?.data == null || types.data.Count == 0)
+				if (vehicles?.data == null || vehicles.data.Count == 0)
 					return string.Empty;
 
 				var plates = new List<string>();
 
-				foreach (var item in types.data)
+				foreach (var item in vehicles.data)
 				{
 					if (!string.IsNullOrWhiteSpace(item?.formatted_license_plate))
 						plates.Add(item.formatted_license_plate);
