@@ -691,7 +691,7 @@ namespace BELMEVIODatasourceOdooNew
 
         protected string CreateGetOdooEntityFieldsBody(string aModule)
         {
-            OdooPartnerFieldsPayloadParams lParams = new OdooPartnerFieldsPayloadParams()
+            GetOdooEntityFieldsPayloadParams lParams = new GetOdooEntityFieldsPayloadParams()
             {
                 service = "object",
                 method = "execute_kw",
@@ -706,7 +706,7 @@ namespace BELMEVIODatasourceOdooNew
                 }
             };
 
-            OdooPartnerFieldsPayload lPayload = new OdooPartnerFieldsPayload()
+            GetOdooEntityFieldsPayload lPayload = new GetOdooEntityFieldsPayload()
             {
                 jsonrpc = "2.0",
                 method = "call",

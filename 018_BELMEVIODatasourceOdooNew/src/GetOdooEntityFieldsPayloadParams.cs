@@ -3,7 +3,7 @@ using System.Web;
 
 namespace BELMEVIODatasourceOdooNew
 {
-    public class OdooPartnerFieldsPayloadParams
+    public class GetOdooEntityFieldsPayloadParams
     {
         public string service { get; set; } = "object";
         public string method { get; set; } = "execute_kw";

@@ -3,11 +3,11 @@ using System.Web;
 
 namespace BELMEVIODatasourceOdooNew
 {
-    public class OdooPartnerFieldsPayload
+    public class GetOdooEntityFieldsPayload
     {
         public string jsonrpc { get; set; } = "2.0";
         public string method { get; set; } = "call";
         [JsonProperty("params")]
-        public OdooPartnerFieldsPayloadParams odooParams { get; set; }
+        public GetOdooEntityFieldsPayloadParams odooParams { get; set; }
     }
 }
