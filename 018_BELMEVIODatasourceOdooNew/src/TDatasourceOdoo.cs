@@ -689,7 +689,7 @@ namespace BELMEVIODatasourceOdooNew
             return false;
         }
 
-        protected string CreateGetOdooEntityFieldsBody(string aModule)
+        protected string CreateGetOdooEntityFieldsBody(string aEntity)
         {
             GetOdooEntityFieldsPayloadParams lParams = new GetOdooEntityFieldsPayloadParams()
             {
@@ -700,7 +700,7 @@ namespace BELMEVIODatasourceOdooNew
                     mSettings.database,
                     mUserId,
                     mSettings.password,
-                    aModule,
+                    aEntity,
                     "fields_get",
                     new List<object>()
                 }
