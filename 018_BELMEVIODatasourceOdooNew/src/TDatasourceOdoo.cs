@@ -689,9 +689,9 @@ namespace BELMEVIODatasourceOdooNew
             return false;
         }
 
-        protected string CreateGetOdooEntityFieldsBody(string aModule)
+        protected string CreateGetOdooEntityFieldsBody(string aEntity)
         {
-            OdooPartnerFieldsPayloadParams lParams = new OdooPartnerFieldsPayloadParams()
+            GetOdooEntityFieldsPayloadParams lParams = new GetOdooEntityFieldsPayloadParams()
             {
                 service = "object",
                 method = "execute_kw",
@@ -700,13 +700,13 @@ namespace BELMEVIODatasourceOdooNew
                     mSettings.database,
                     mUserId,
                     mSettings.password,
-                    aModule,
+                    aEntity,
                     "fields_get",
                     new List<object>()
                 }
             };
 
-            OdooPartnerFieldsPayload lPayload = new OdooPartnerFieldsPayload()
+            GetOdooEntityFieldsPayload lPayload = new GetOdooEntityFieldsPayload()
             {
                 jsonrpc = "2.0",
                 method = "call",
