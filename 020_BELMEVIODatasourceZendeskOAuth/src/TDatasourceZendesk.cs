@@ -8,7 +8,6 @@
  */
 using System;
 using System.Net;
-using System.Net.Http;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
@@ -150,7 +149,7 @@ namespace BELMEVIODatasourceZendeskOAuth
             };
 
             string response;
-            HttpGet(mGetUsersUrl, (HttpClientHandler)null, "application/json", headers, 30, out response);
+            HttpGet(mGetUsersUrl, null, "application/json", headers, 30, out response);
 
 
             // Parse Response            
@@ -257,7 +256,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                 {
                     // The body is form-encoded with each value escaped, and the token endpoint
                     // lives under the normalized instance URL.
-                    HttpPost(url, requestData, "application/x-www-form-urlencoded", Encoding.UTF8, (HttpClientHandler)null, "application/json", null, 30, ref response);
+                    HttpPost(url, requestData, "application/x-www-form-urlencoded", Encoding.UTF8, null, "application/json", null, 30, ref response);
                     if (string.IsNullOrWhiteSpace(response))
                     {
                         FireLogEvent(CloudCTI.Datasource2.TDatasourceLogLevelEnum.Warning, "Received a null response while retrieving tokens from Zendesk.");
@@ -440,7 +439,7 @@ namespace BELMEVIODatasourceZendeskOAuth
                 };
 
                 string response;
-                HttpGet(locUrl, (HttpClientHandler)null, "application/json", headers, 30, out response);
+                HttpGet(locUrl, null, "application/json", headers, 30, out response);
 
 
 
