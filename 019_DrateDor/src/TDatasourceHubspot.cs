@@ -714,25 +714,25 @@ namespace DrateDor
 
                   if (resp.results != null && resp.results.Count > 0)
                   {
-                    foreach (HubspotGetResponseDealsResultDeal contact in resp.results)
+                    foreach (HubspotGetResponseDealsResultDeal deal in resp.results)
                     {
                       try
                       {
-                        if (contact != null && contact.associations != null)
+                        if (deal != null && deal.associations != null)
                         {
-                          if (contact.associations.contacts != null && contact.associations.contacts.results != null)
+                          if (deal.associations.contacts != null && deal.associations.contacts.results != null)
                           {
-                            foreach (HubspotGetResponseDealsDealAssociationsItemResult result in contact.associations.contacts.results)
+                            foreach (HubspotGetResponseDealsDealAssociationsItemResult result in deal.associations.contacts.results)
                             {
                               if (result != null && !string.IsNullOrEmpty(result.id))
                               {
                                 TDeal newDeal = new TDeal();
-                                newDeal.Date = contact.updatedAt;
-                                newDeal.Name = contact.properties?.dealname ?? "";
+                                newDeal.Date = deal.updatedAt;
+                                newDeal.Name = deal.properties?.dealname ?? "";
                                 if (mContactDeals.ContainsKey(result.id))
                                 {
                                   TDeal existingDeal = mContactDeals[result.id];
-                                  if (DateTime.Parse(contact.updatedAt) > DateTime.Parse(existingDeal.Date))
+                                  if (DateTime.Parse(deal.updatedAt) > DateTime.Parse(existingDeal.Date))
                                   {
                                     mContactDeals[result.id] = newDeal;
                                   }
@@ -746,19 +746,19 @@ namespace DrateDor
                             }
                           }
 
-                          if (contact.associations.companies != null && contact.associations.companies.results != null)
+                          if (deal.associations.companies != null && deal.associations.companies.results != null)
                           {
-                            foreach (HubspotGetResponseDealsDealAssociationsItemResult result in contact.associations.companies.results)
+                            foreach (HubspotGetResponseDealsDealAssociationsItemResult result in deal.associations.companies.results)
                             {
                               if (result != null && !string.IsNullOrEmpty(result.id))
                               {
                                 TDeal newDeal = new TDeal();
-                                newDeal.Date = contact.updatedAt;
-                                newDeal.Name = contact.properties?.dealname ?? "";
+                                newDeal.Date = deal.updatedAt;
+                                newDeal.Name = deal.properties?.dealname ?? "";
                                 if (mCompanyDeals.ContainsKey(result.id))
                                 {
                                   TDeal existingDeal = mCompanyDeals[result.id];
-                                  if (DateTime.Parse(contact.updatedAt) > DateTime.Parse(existingDeal.Date))
+                                  if (DateTime.Parse(deal.updatedAt) > DateTime.Parse(existingDeal.Date))
                                   {
                                     mCompanyDeals[result.id] = newDeal;
                                   }
@@ -775,7 +775,7 @@ namespace DrateDor
                       }
                       catch (Exception e)
                       {
-                        FireLogEvent(TDatasourceLogLevelEnum.dslError, "Hubspot Deal error. " + e.Message + ". DealRecord=" + JsonConvert.SerializeObject(contact));
+                        FireLogEvent(TDatasourceLogLevelEnum.dslError, "Hubspot Deal error. " + e.Message + ". DealRecord=" + JsonConvert.SerializeObject(deal));
                       }
                     }
                   }
