@@ -1,6 +1,6 @@
 namespace DrateDor {
 /// <summary>
-/// Настройки источника данных типа "Hubspot".
+/// Settings of a "Hubspot" datasource.
 /// </summary>
 public class HubspotDatasourceSettings {
     public string     AccessToken     { get; set; }
